@@ -84,10 +84,10 @@ public sealed class RamFs : IDokanOperations
     /// <remarks>Growth is doubled (capped at 64 MiB headroom) so appends are amortized but never far ahead of actual use.</remarks>
     private bool Reserve(ref byte[] data, long oldLen, long len)
     {
-        if (len <= data.Length) return true;
         // Only growth past the old logical length is charged against capacity. _used counts
         // logical bytes, not buffer slack.
         if (_used + (len - oldLen) > _capacity) return false;
+        if (len <= data.Length) return true;
         // Worked example: buffer 1000, need 1500 gives min(2000, 1500 + 64 MiB) = 2000, then
         // raised to the 4096 floor. Buffer 200 MiB, need 201 MiB gives 265 MiB, not 400 MiB.
         var grow = Math.Max(len, Math.Min((long)data.Length * 2, len + (64L << 20)));
@@ -438,8 +438,8 @@ public sealed class RamFs : IDokanOperations
                 if (!node.Streams.TryGetValue(os_, out var s)) return NtStatus.ObjectNameNotFound;
                 if (node.Streams.ContainsKey(ns) && !replace) return NtStatus.ObjectNameCollision;
                 // A replaced target stream is scrubbed and uncounted before its entry is
-                // overwritten.
-                if (node.Streams.ContainsKey(ns)) Shrink(node, ns);
+                // overwritten; a case-only rename keeps its own bytes.
+                if (node.Streams.ContainsKey(ns) && !string.Equals(os_, ns, StringComparison.OrdinalIgnoreCase)) Shrink(node, ns);
                 // The bytes move with the entry, so _used is unchanged.
                 node.Streams.Remove(os_); node.Streams[ns] = s;
                 return NtStatus.Success;
