@@ -110,7 +110,7 @@ static class Cb
 
 static class Mailbox
 {
-    const string Server = "https://mailbox.example";
+    static string Server => SpookyDispatch.SpookyPackage.Server;
 
     // What WaitForAnswer hands back when the rung call was declined. The leading
     // NUL keeps it from ever being mistaken for a real answer.
@@ -151,7 +151,7 @@ static class Mailbox
             StringContent body = new StringContent(JsonSerializer.Serialize(new { ticket, id, verify }),
                                                    Encoding.UTF8, "application/json");
             // Any failure, including a network error, comes back as false.
-            return Http.PostAsync("https://mailbox.example/api/link/ticket", body).Result.IsSuccessStatusCode;
+            return Http.PostAsync(Server + "/api/link/ticket", body).Result.IsSuccessStatusCode;
         }
         catch { return false; }
     }
@@ -164,7 +164,7 @@ static class Mailbox
             StringContent body = new StringContent(JsonSerializer.Serialize(new { ticket }),
                                                    Encoding.UTF8, "application/json");
             // Waits at most ten seconds and never reports the outcome. Errors are swallowed.
-            Http.PostAsync("https://mailbox.example/api/link/ticket/done", body).Wait(TimeSpan.FromSeconds(10));
+            Http.PostAsync(Server + "/api/link/ticket/done", body).Wait(TimeSpan.FromSeconds(10));
         }
         catch { }
     }
@@ -176,7 +176,7 @@ static class Mailbox
         {
             StringContent body = new StringContent(JsonSerializer.Serialize(new { ticket }),
                                                    Encoding.UTF8, "application/json");
-            Http.PostAsync("https://mailbox.example/api/link/ticket/stopped", body).Wait(TimeSpan.FromSeconds(10));
+            Http.PostAsync(Server + "/api/link/ticket/stopped", body).Wait(TimeSpan.FromSeconds(10));
         }
         catch { }
     }
@@ -188,7 +188,7 @@ static class Mailbox
         {
             StringContent body = new StringContent(JsonSerializer.Serialize(new { ticket, to }),
                                                    Encoding.UTF8, "application/json");
-            return Http.PostAsync("https://mailbox.example/api/link/invite", body).Result.IsSuccessStatusCode;
+            return Http.PostAsync(Server + "/api/link/invite", body).Result.IsSuccessStatusCode;
         }
         catch { return false; }
     }
@@ -202,7 +202,7 @@ static class Mailbox
             StringContent body = new StringContent(
                 JsonSerializer.Serialize(new { toDevice, fromDevice, id }),
                 Encoding.UTF8, "application/json");
-            return Http.PostAsync("https://mailbox.example/api/link/notify", body).Result.IsSuccessStatusCode;
+            return Http.PostAsync(Server + "/api/link/notify", body).Result.IsSuccessStatusCode;
         }
         catch { return false; }
     }

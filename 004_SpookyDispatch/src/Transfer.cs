@@ -198,7 +198,7 @@ static class Transfer
             // Read a piece at a time, so only a piece is ever in memory. Each piece is hashed as it
             // goes: if the whole doesn't match what was locked, the other side gets NO instead of END.
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-            using (var locked = new PieceLock.Reader(SpookyOutbox.EntryPath(path, e), key, local: true))
+            using (var locked = new PieceLock.Reader(SpookyOutbox.EntryPath(path, e), key, checkTag: true))
             {
                 while (locked.Next() is { } bytes)
                 {
@@ -425,7 +425,7 @@ static class Transfer
                 if (already.Contains(path) || !PieceLock.IsInPieces(path)) continue;
                 try
                 {
-                    using var r = new PieceLock.Reader(path, key, local: true);
+                    using var r = new PieceLock.Reader(path, key, checkTag: true);
                     using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     byte[] first = r.Next();
                     string kind = PieceLock.KindOf(first).Item1;   // a named document starts with its name: only what follows is hashed
@@ -696,7 +696,7 @@ static class Transfer
         _pieceFs = new FileStream(_pieceTemp, FileMode.Create, FileAccess.Write, FileShare.None);
         // The writer is given the total length it will lock: prefix plus announced size. Example:
         // "a.txt" of 1,000 bytes gives 9 + 5 + 1,000 = 1,014.
-        _pieceW = new PieceLock.Writer(_pieceFs, DeviceKey.FindNodeKey()!, prefix.Length + _expected, local: true);
+        _pieceW = new PieceLock.Writer(_pieceFs, DeviceKey.FindNodeKey()!, prefix.Length + _expected, received: true);
         if (prefix.Length > 0) _pieceW.Write(prefix);
     }
     static void PieceBinary(int dc, byte[] data)

@@ -53,7 +53,7 @@ internal static class Gui
     /// <summary>
     /// One pop-up of the given kind. Returns whether OK was pressed and what it held.
     /// </summary>
-    public static (bool Ok, string A, string B) Ask(string kind, byte[] key, string presetName, string presetEmail, string known = "")
+    public static (bool Ok, string Name, string Email) Ask(string kind, byte[] key, string presetName, string presetEmail, string known = "")
     {
         try
         {

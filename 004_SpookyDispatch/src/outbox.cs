@@ -36,7 +36,7 @@ internal static class Outbox
             var parts = new List<(string Name, byte[] Bytes)>();
             foreach (var e in Manifest.Entries)
             {
-                using var r = new PieceLock.Reader(SpookyOutbox.EntryPath(Path, e), nodeKey, verify: true);
+                using var r = new PieceLock.Reader(SpookyOutbox.EntryPath(Path, e), nodeKey, checkTag: true);
                 using var ms = new MemoryStream();
                 byte[] p;
                 while ((p = r.Next()) != null)
