@@ -668,7 +668,7 @@ static class Transfer
         _pieceTemp = Path.Combine(inbox, "." + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant() + ".part");
         _hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         _got = 0; _lastShown = 0; _sw.Restart();
-        Console.WriteLine(); Console.WriteLine($"Incoming {_pieceN} of {_pieceOf}: {_pieceName} ({Size(_expected)})");
+        Console.WriteLine(); Console.WriteLine($"Incoming: {_pieceName} ({Size(_expected)}, {_pieceN} of {_pieceOf})");
     }
 
     // What goes in front of a file's own bytes: its name, unless it's already a sealed file
@@ -752,8 +752,8 @@ static class Transfer
             if (!_pieceMore)
             {
                 Environment.ExitCode = 0;
-                Result = string.Join("\n", Saved.ConvertAll(w => "  Saved to " + w))
-                    + "\n  Fingerprints MATCH, and each file was sealed to THIS device as it arrived.";
+                // Each "Saved to" line was printed as its file arrived.
+                Result = "  Fingerprints MATCH, and each file was sealed to THIS device as it arrived.";
                 Finished.Set();
             }
         }

@@ -14,7 +14,7 @@ var tickets = new Dictionary<string, Ticket>();
 var rings = new Dictionary<string, Ring>();
 var splits = new Dictionary<string, Split>();
 var notes = new List<string>();                 // invitations and notifications, recorded only
-var offerLife = TimeSpan.FromMinutes(10);
+var offerLife = TimeSpan.FromSeconds(app.Configuration.GetValue("OfferSeconds", 600));   // --OfferSeconds N
 
 JsonElement Body(HttpContext c) => JsonDocument.Parse(new StreamReader(c.Request.Body).ReadToEndAsync().Result).RootElement.Clone();
 string S(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";

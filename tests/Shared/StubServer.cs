@@ -11,13 +11,18 @@ public sealed class StubServer : IDisposable
     readonly System.Text.StringBuilder _log = new();
     public string Url { get; }
 
-    public StubServer()
+    public StubServer() : this(Array.Empty<string>()) { }
+
+    /// <summary>One with settings of its own, such as --OfferSeconds.</summary>
+    public static StubServer With(params string[] settings) => new(settings);
+
+    StubServer(string[] settings)
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         Url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         var dll = Path.Combine(AppContext.BaseDirectory, "SpookyServer.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var a in new[] { dll, "--urls", Url }) psi.ArgumentList.Add(a);
+        foreach (var a in new[] { dll, "--urls", Url }.Concat(settings)) psi.ArgumentList.Add(a);
         _p = Process.Start(psi)!;
         _p.OutputDataReceived += (_, e) => { lock (_log) _log.AppendLine(e.Data); };
         _p.BeginOutputReadLine();
