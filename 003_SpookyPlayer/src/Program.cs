@@ -174,7 +174,7 @@ namespace SpookyPlayer
                 if (spy > 0 && !anyHere)
                 {
                     OpeningCard.Close();
-                    SpookyPlayer.SpookyKeys.ChipKey.ShowWhyPage("another-device");
+                    SpookyKeys.ChipKey.ShowWhyPage("another-device");
                     return;
                 }
             }

@@ -148,6 +148,16 @@ static class DeviceKey
         return hex[..4] + "-" + hex[4..8] + "-" + hex[8..12];
     }
 
+    // The media player's key: found as Garrolia finds it (the chip), and, for a PIN-locked box, the
+    // key behind the PIN that Garrolia hands over.
+    public static string? PinKey;
+
+    public static string? ReadNodeKey() => SpookyKeys.ChipKey.FindPatiently(10);
+
+    // What a bare segmented file (spookify) is sealed under: this machine's node key.
+    public static byte[] Binding() =>
+        Encoding.UTF8.GetBytes(ReadNodeKey() ?? throw new InvalidOperationException("this machine has no SPookY key"));
+
     // Windows asks the SPookY Helper (SpookyKeys.ChipKey); other systems read
     // SpookyKeys.LinuxKey.
     internal static string? FindNodeKey()

@@ -237,7 +237,7 @@ public static class SpookyOpener
     }
 
     // Sealed a piece at a time, each chunk a small box of up to segSize bytes.
-    private static byte[] Segmented(byte[] data, byte[] ck, int segSize)
+    internal static byte[] Segmented(byte[] data, byte[] ck, int segSize)
     {
         // Only a starting capacity: each chunk adds 64 bytes from Seal and 4 for its length, and
         // the stream grows past this as needed. segSize must be above zero, or this divides by

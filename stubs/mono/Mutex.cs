@@ -1,0 +1,78 @@
+// STAND-IN for System.Threading.Mutex: Mono keeps a named mutex inside its own process, while the programs
+// use one to find each other (a running agent, a running player, one gather per selection). Here a named
+// mutex is an exclusive lock (flock) on a file named after it in a folder of this user's, which the system
+// lets go when its holder ends; a mutex without a name stays within the process. Only the members the code
+// calls. Compiled into the net48 builds only.
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace System.Threading
+{
+    public sealed class Mutex : IDisposable
+    {
+        [DllImport("libc", SetLastError = true)] private static extern int flock(int fd, int operation);
+        private const int LOCK_EX = 2, LOCK_NB = 4, LOCK_UN = 8;
+
+        private readonly FileStream _file;
+        private bool _owned;
+
+        private static string PathOf(string name)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "spooky-locks-" + Environment.UserName);
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name))).Substring(0, 32) + ".lock");
+        }
+
+        private Mutex(string name) =>
+            _file = new FileStream(PathOf(name ?? Guid.NewGuid().ToString()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+
+        public Mutex(bool initiallyOwned, string name) : this(initiallyOwned, name, out _) { }
+
+        /// <summary>createdNew: nobody held it, and (when initiallyOwned) this one now does.</summary>
+        public Mutex(bool initiallyOwned, string name, out bool createdNew) : this(name)
+        {
+            createdNew = TryLock();
+            if (!initiallyOwned && createdNew) Unlock();
+        }
+
+        /// <summary>True while some process holds the named mutex.</summary>
+        public static bool TryOpenExisting(string name, out Mutex result)
+        {
+            var m = new Mutex(name);
+            if (m.TryLock()) { m.Unlock(); m.Dispose(); result = null!; return false; }
+            result = m;
+            return true;
+        }
+
+        private int Fd => (int)_file.SafeFileHandle.DangerousGetHandle();
+        private bool TryLock() => _owned = _owned || flock(Fd, LOCK_EX | LOCK_NB) == 0;
+        private void Unlock() { flock(Fd, LOCK_UN); _owned = false; }
+
+        public bool WaitOne() => WaitOne(Timeout.Infinite);
+        public bool WaitOne(TimeSpan timeout) => WaitOne((int)timeout.TotalMilliseconds);
+
+        public bool WaitOne(int millisecondsTimeout)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(millisecondsTimeout);
+            while (!TryLock())
+            {
+                if (millisecondsTimeout != Timeout.Infinite && DateTime.UtcNow >= end) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        public void ReleaseMutex()
+        {
+            if (!_owned) throw new ApplicationException("Object synchronization method was called from an unsynchronized block of code.");
+            Unlock();
+        }
+
+        public void Dispose()
+        {
+            if (_owned) Unlock();
+            _file.Dispose();
+        }
+    }
+}
