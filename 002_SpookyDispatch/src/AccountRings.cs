@@ -120,13 +120,13 @@ internal static class AccountRings
                 if (old.RootElement.TryGetProperty("until", out var u) && u.GetInt64() > now + 7 * 24 * 3600
                     && old.RootElement.TryGetProperty("name", out var n) && n.GetString() == Environment.UserName) return;
             }
-            var key = SignIn.MyPublicKey(); if (key == null) return;
+            var key = Platform.MyPublicKey(); if (key == null) return;
             var hex = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(key), 0, 6);
             var pid = hex[..4] + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4);
             var until = now + 30L * 24 * 3600;
             // Binds the checks, so a pass meant for one computer or one purpose can't be used as another
             var msg = Encoding.ASCII.GetBytes("SPookY-peek-v1\n" + pid + "\n" + until);
-            if (!SignIn.SignForCall(msg, out var reply, out var p, out var err)) { Log("couldn't make the peek pass: " + err); return; }
+            if (!Platform.SignForCall(msg, out var reply, out var p, out var err)) { Log("couldn't make the peek pass: " + err); return; }
             Directory.CreateDirectory(Dir);
             File.WriteAllText(PassFile, JsonSerializer.Serialize(new
             {
@@ -139,6 +139,9 @@ internal static class AccountRings
         }
         catch (Exception ex) { Log("couldn't make the peek pass: " + ex.Message); }
     }
+
+    /// This account's own pass, as sent to the server; null before WritePass made one.
+    internal static string? PassFileText() { try { return File.Exists(PassFile) ? File.ReadAllText(PassFile) : null; } catch { return null; } }
 
     /// Asks the server whether a call is ringing for any other account on
     /// this computer whose SPookY isn't running, using the pass that

@@ -35,7 +35,7 @@ static class MyCard
         catch { return (400, JsonSerializer.Serialize(new { error = "bad", detail = "Too many devices for one card (the QR code holds about 7)." })); }
         return (200, JsonSerializer.Serialize(new
         {
-            status = "ok", name, emails,
+            status = "ok", name, emails, link,
             devices = devices.ConvertAll(d => (object)new { name = d.Name, type = d.Type, id = d.Id }),
             qr = svg
         }));

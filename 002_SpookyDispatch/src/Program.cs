@@ -2137,7 +2137,8 @@ static class Program
 
         if (args[0].StartsWith("garrolia:", StringComparison.OrdinalIgnoreCase)) return ReceiveLink(args[0]);
 
-        // The send page
+        // The send page; with files, Explorer's "Send to"
+        if (args[0] == "send" && args.Length > 1) return Send(args[1..]);
         if (args[0] == "send") { try { Process.Start(new ProcessStartInfo("https://caltaro.com/") { UseShellExecute = true }); } catch { } return 0; }
 
         string path = Path.GetFullPath(args[0]);

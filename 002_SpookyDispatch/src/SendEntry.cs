@@ -10,5 +10,5 @@ class SendEntry
     public bool IsFolder;
     public long Size;
     /// <summary>The file list, as (full path, path inside the folder).</summary>
-    public System.Collections.Generic.List<(string Full, string Entry)> Items = new();
+    public System.Collections.Generic.List<(string Path, string InPackage)> Items = new();
 }

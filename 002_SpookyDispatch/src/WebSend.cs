@@ -226,7 +226,7 @@ internal static class WebSend
                 // the page draws its own, the same kind the box keeps.
                 bool project = false;
                 bool media = !entry.IsFolder && Program.IsMediaExt(entry.Path);
-                foreach (var it in entry.Items) if (Program.IsProjectFile(it.path)) project = true;
+                foreach (var it in entry.Items) if (Program.IsProjectFile(it.Path)) project = true;
                 var shown = new { id, name = entry.IsFolder ? new DirectoryInfo(entry.Path).Name : entry.Name, bytes = entry.Size, isFolder = entry.IsFolder, items = entry.Items.Count, project, media };
                 entries.Add(shown);
                 // Lock picks stay out of the list Picked returns, but their ids remain in _picks
@@ -700,7 +700,7 @@ internal static class WebSend
             // apart, so workspace mode can regroup them.
             foreach (var e in chosen)
             {
-                foreach (var it in e.Items) paths.Add(it.path);
+                foreach (var it in e.Items) paths.Add(it.Path);
                 if (e.IsFolder) fileMaps.AddRange(e.Items);
                 else projPairs.AddRange(e.Items);
             }

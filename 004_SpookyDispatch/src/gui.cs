@@ -54,6 +54,10 @@ internal static class Gui
     /// One pop-up of the given kind. Returns whether OK was pressed and what it held.
     /// </summary>
     public static (bool Ok, string Name, string Email) Ask(string kind, byte[] key, string presetName, string presetEmail, string known = "")
+        => Ask(kind, DeviceKey.IdOf(key), presetName, presetEmail, known);
+
+    /// <summary>The same, for a device known by its ID.</summary>
+    public static (bool Ok, string Name, string Email) Ask(string kind, string peerId, string presetName, string presetEmail, string known = "")
     {
         try
         {
@@ -61,7 +65,7 @@ internal static class Gui
             { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             // Nulls become empty strings, so every argument stays in its position.
             foreach (var a in new[] { "confirm", kind, Role, Code,
-                    DeviceKey.IdOf(key), presetName ?? "", presetEmail ?? "", known ?? "" })
+                    peerId, presetName ?? "", presetEmail ?? "", known ?? "" })
                 psi.ArgumentList.Add(a);
             using var p = Process.Start(psi)!;
             // The line is read before waiting, so the helper is not left blocked on its output.

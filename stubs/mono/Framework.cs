@@ -1,6 +1,8 @@
 // STAND-IN for framework members the SPookY code calls that net48 under Mono lacks and the Polyfill
 // package does not give: array ranges (RuntimeHelpers.GetSubArray), BigInteger's byte-order constructor
-// and ToByteArray, SocketsHttpHandler and FileStreamOptions. Compiled into the net48 programs only.
+// and ToByteArray, SocketsHttpHandler, FileStreamOptions, Array.Clear(array), HMACSHA256.HashData,
+// IntPtr compared with a number, and Environment.ProcessPath naming what starts this program again
+// (under Mono the launcher beside it, not the mono binary). Compiled into the net48 programs only.
 using System.Globalization;
 
 namespace System.Runtime.CompilerServices
@@ -83,5 +85,47 @@ namespace System.IO
 
         public static implicit operator FileMode(FileStreamOptions o) => o.UnixCreateMode == null ? o.Mode
             : throw new PlatformNotSupportedException("this build can't create a file with a Unix mode; GarroliaLink setup keeps this key");
+    }
+}
+
+namespace Polyfills
+{
+    using System.Reflection;
+    using System.Security.Cryptography;
+
+    static class MonoStandIns
+    {
+        extension(Array)
+        {
+            public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+
+        extension(HMACSHA256)
+        {
+            public static byte[] HashData(byte[] key, byte[] source) { using var h = new HMACSHA256(key); return h.ComputeHash(source); }
+        }
+
+        extension(IntPtr)
+        {
+            public static bool operator ==(IntPtr a, int b) => a.ToInt64() == b;
+            public static bool operator !=(IntPtr a, int b) => a.ToInt64() != b;
+        }
+
+        extension(Environment)
+        {
+            public static int ProcessId => System.Diagnostics.Process.GetCurrentProcess().Id;
+
+            /// <summary>The program itself; under Mono, the launcher beside it named after it (Garrolia.exe: garrolia).</summary>
+            public static string? ProcessPath
+            {
+                get
+                {
+                    var exe = Assembly.GetEntryAssembly()?.Location;
+                    if (exe == null || Type.GetType("Mono.Runtime") == null) return exe;
+                    var launcher = Path.Combine(Path.GetDirectoryName(exe)!, Path.GetFileNameWithoutExtension(exe).ToLowerInvariant());
+                    return File.Exists(launcher) ? launcher : exe;
+                }
+            }
+        }
     }
 }

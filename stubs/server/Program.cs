@@ -163,7 +163,11 @@ app.MapPost("/api/call/peek", (HttpContext c) =>
         if (!ec.VerifyData(msg, Convert.FromBase64String(S(b, "sig")), HashAlgorithmName.SHA256))
             return Msg(403, "that pass's signature doesn't check out");
         lock (gate)
-            return Results.Json(new { ringing = rings.Any(r => !r.Value.Declined && Live(r.Key) != null && r.Value.Devices.Contains(pid)) });
+        {
+            // The ring's id too, so the rung device can take the offer behind it.
+            var ring = rings.FirstOrDefault(r => !r.Value.Declined && Live(r.Key) != null && r.Value.Devices.Contains(pid));
+            return Results.Json(new { ringing = ring.Key != null, id = ring.Key });
+        }
     }
     catch (Exception) { return Msg(400, "that isn't a peek pass"); }
 });
