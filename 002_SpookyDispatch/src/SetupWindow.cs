@@ -186,8 +186,8 @@ static class SetupWindow
         var p2 = panel();
         var t2 = Label(p2, "Check your paper", 18, 30, true, 14); t2.ForeColor = Theme.Gold;
         Label(p2, "The code is hidden now. Type these two groups from your paper, so we know it was written down correctly.", 56, 48);
-        Label(p2, $"Group {ga + 1}:", 124, 28, true);
-        Label(p2, $"Group {gb + 1}:", 170, 28, true);
+        Label(p2, $"Group {ga + 1}:", 124, 28, true).Width = 110;   // clear of the box beside it
+        Label(p2, $"Group {gb + 1}:", 170, 28, true).Width = 110;   // clear of the box beside it
         // Four uppercase characters per box, one group each. CleanGroup normalises the input
         // before it is compared.
         var tA = new TextBox { Left = 140, Top = 120, Width = 120, Font = new System.Drawing.Font("Consolas", 14), CharacterCasing = CharacterCasing.Upper, MaxLength = 4 };

@@ -129,7 +129,8 @@ namespace SpookyDispatch
                     case TextBox t:
                         t.BackColor = Field;
                         t.ForeColor = Text;
-                        t.BorderStyle = BorderStyle.FixedSingle;
+                        // A box made borderless (a Msg paragraph) stays so.
+                        if (t.BorderStyle != BorderStyle.None) t.BorderStyle = BorderStyle.FixedSingle;
                         break;
                     case NumericUpDown n:
                         n.BackColor = Field;

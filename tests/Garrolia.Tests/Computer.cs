@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using SpookyKeys;
+
+// One pretend computer for the whole process (Mono reads HOME once; garrolia.runsettings sets it).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Garrolia.Tests;
+
+/// <summary>
+/// This process's HOME set up as Garrolia's setup and GarroliaLink's setup leave it (one recovery code),
+/// the server stand-in, and Garrolia's agent running from the layout, as every command expects.
+/// </summary>
+public sealed class Computer : IDisposable
+{
+    public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    public static readonly string Layout = Meta("Layout");
+    public readonly string Code = RecoveryCode.New();
+    public readonly string Server;
+    public readonly int Port = FreePort();
+    readonly Process _server, _agent;
+
+    static string Meta(string key) => typeof(Computer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value!;
+
+    public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+
+    public Computer()
+    {
+        Assert.Contains("spooky-garrolia-tests", Home);
+        if (Directory.Exists(Home)) Directory.Delete(Home, true);
+        Directory.CreateDirectory(Home);
+        ChipKey.KeepFromCode(Code);
+        Link(Code + "\n", "setup", "restore");
+        Server = "http://127.0.0.1:" + FreePort();
+        Environment.SetEnvironmentVariable("SPOOKY_SERVER", Server);
+        _server = Start("dotnet", Meta("Server"), "--urls", Server);
+        _agent = Start("mono", Path.Combine(Layout, "Garrolia.exe"), "agent");
+        using var http = new HttpClient();
+        for (int i = 0; i < 100; i++) { try { http.GetAsync("http://127.0.0.1:" + Port + "/spooky/call/hello").Wait(); break; } catch { Thread.Sleep(200); } }
+    }
+
+    public void Dispose()
+    {
+        foreach (var p in new[] { _agent, _server }) { try { p.Kill(); } catch { } p.Dispose(); }
+    }
+
+    /// <summary>A program started in this HOME, with this computer's server and agent port.</summary>
+    public Process Start(string file, params string[] args)
+    {
+        var psi = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Home };
+        psi.EnvironmentVariables["HOME"] = Home;
+        psi.EnvironmentVariables["SPOOKY_SERVER"] = Server ?? "";
+        psi.EnvironmentVariables["GARROLIA_AGENT_PORT"] = Port.ToString();
+        return Process.Start(psi)!;
+    }
+
+    /// <summary>
+    /// Garrolia.exe from the layout as its own program, a person pressing Enter (each window's default
+    /// button) once a window is up, as many times as given; its exit code.
+    /// </summary>
+    public int Garrolia(int enters, params string[] args)
+    {
+        using var p = Start("mono", new[] { Path.Combine(Layout, "Garrolia.exe") }.Concat(args).ToArray());
+        for (int i = 0; i < enters && !p.WaitForExit(2500); i++)
+            using (var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!) key.WaitForExit();
+        if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("Garrolia " + string.Join(" ", args) + " didn't end"); }
+        return p.ExitCode;
+    }
+
+    /// <summary>GarroliaLink from the layout, run to the end.</summary>
+    public string Link(string input, params string[] args)
+    {
+        using var p = Start(Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe"), args);
+        p.StandardInput.Write(input); p.StandardInput.Close();
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return text;
+    }
+}
