@@ -45,9 +45,40 @@ namespace System.Threading
             return true;
         }
 
+        // As on Windows, the thread that holds a named mutex takes it again at once, through any handle.
+        private static readonly Dictionary<string, (int Thread, int Count, Mutex Holder)> Held = new();
+
         private int Fd => (int)_file.SafeFileHandle.DangerousGetHandle();
-        private bool TryLock() => _owned = _owned || flock(Fd, LOCK_EX | LOCK_NB) == 0;
-        private void Unlock() { flock(Fd, LOCK_UN); _owned = false; }
+
+        private bool TryLock()
+        {
+            if (_owned) return true;
+            lock (Held)
+            {
+                int me = Thread.CurrentThread.ManagedThreadId;
+                if (Held.TryGetValue(_file.Name, out var h))
+                {
+                    if (h.Thread != me) return false;
+                    Held[_file.Name] = (me, h.Count + 1, h.Holder);
+                    return _owned = true;
+                }
+                if (flock(Fd, LOCK_EX | LOCK_NB) != 0) return false;
+                Held[_file.Name] = (me, 1, this);
+                return _owned = true;
+            }
+        }
+
+        private void Unlock()
+        {
+            lock (Held)
+            {
+                _owned = false;
+                if (!Held.TryGetValue(_file.Name, out var h)) return;
+                if (h.Count > 1) { Held[_file.Name] = (h.Thread, h.Count - 1, h.Holder); return; }
+                Held.Remove(_file.Name);
+                flock(h.Holder.Fd, LOCK_UN);
+            }
+        }
 
         public bool WaitOne() => WaitOne(Timeout.Infinite);
         public bool WaitOne(TimeSpan timeout) => WaitOne((int)timeout.TotalMilliseconds);
@@ -72,7 +103,8 @@ namespace System.Threading
         public void Dispose()
         {
             if (_owned) Unlock();
-            _file.Dispose();
+            // A handle another one still holds the lock through stays open until that one lets go.
+            lock (Held) if (!Held.Values.Any(h => h.Holder == this)) _file.Dispose();
         }
     }
 }

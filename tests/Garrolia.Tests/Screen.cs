@@ -15,6 +15,9 @@ public sealed class Screen
 
     public Screen Click(string button, Action<Form>? fill = null) { _steps.Enqueue((button, fill)); return this; }
 
+    /// <summary>A step on the window with this title that isn't a button: it's done to the window itself.</summary>
+    public Screen On(string title, Action<Form> act) { _steps.Enqueue(("\u0001" + title, act)); return this; }
+
     public static List<Control> All(Control c) { var l = new List<Control>(); foreach (Control k in c.Controls) { l.Add(k); l.AddRange(All(k)); } return l; }
 
     public static T Named<T>(Form f, string name) where T : Control => All(f).OfType<T>().First(c => c.Name == name);
@@ -39,35 +42,46 @@ public sealed class Screen
             try { result = body(); } catch (Exception e) { err = e; }
             done.Set();
         });
-        while (!done.Wait(250))
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (!done.Wait(250) && DateTime.UtcNow < deadline)
         {
             foreach (var f in Application.OpenForms.Cast<Form>().ToList())
             {
-                try { if (f.IsHandleCreated && f.Visible && (bool)f.Invoke(new Func<bool>(() => Answer(f)))) break; }
+                // Read and decided on the window's own thread; the step itself is left to it without
+                // waiting, since a click may open another modal window.
+                try
+                {
+                    if (!f.IsHandleCreated || !f.Visible) continue;
+                    var act = (Action?)f.Invoke(new Func<Action?>(() => Answer(f)));
+                    if (act != null) { f.BeginInvoke(act); break; }
+                }
                 catch (ObjectDisposedException) { }
                 catch (InvalidOperationException) { }
             }
-            if (Seen.Count > 200) break;
         }
-        if (!done.Wait(60000)) throw new TimeoutException("still waiting; windows seen:\n" + string.Join("\n---\n", Seen));
+        if (!done.IsSet) throw new TimeoutException("still waiting; windows seen:\n" + string.Join("\n---\n", Seen));
         if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
         return result;
     }
 
-    /// <summary>On the window's own thread: note what it says, and take the next step if it is this window's.</summary>
-    bool Answer(Form f)
+    /// <summary>On the window's own thread: note what it says, and hand back the next step if it is this window's.</summary>
+    Action? Answer(Form f)
     {
-        if (!f.Visible) return false;
+        if (!f.Visible || f.IsDisposed) return null;
         var text = f.Text + "\n" + string.Join("\n", All(f).Where(c => c is Label || c is TextBox || c is CheckBox).Select(c => c.Text));
-        if (!Seen.Contains(text)) Seen.Add(text);
-        if (_steps.Count == 0) return false;
+        lock (Seen) if (!Seen.Contains(text)) Seen.Add(text);
+        if (_steps.Count == 0) return null;
         var (button, fill) = _steps.Peek();
+        if (button.StartsWith("\u0001"))
+        {
+            if (f.Text != button.Substring(1)) return null;
+            _steps.Dequeue();
+            return () => fill!(f);
+        }
         var b = All(f).OfType<Button>().FirstOrDefault(x => x.Visible && x.Text.Replace("&", "") == button);
-        if (b == null) return false;
+        if (b == null) return null;
         _steps.Dequeue();
-        fill?.Invoke(f);
-        b.PerformClick();
-        return true;
+        return () => { fill?.Invoke(f); b.PerformClick(); };
     }
 
     /// <summary>Garrolia's Main with these arguments.</summary>
@@ -75,4 +89,14 @@ public sealed class Screen
         Run(() => (int)typeof(SpookyDispatch.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args })!);
 
     public string Said => string.Join("\n---\n", Seen);
+
+    /// <summary>A route of the agent's web API, as the agent hands it on.</summary>
+    public (int Status, System.Text.Json.JsonElement Json) Route(string method, string target, object? body = null)
+    {
+        var (status, json) = Run(() => SpookyDispatch.WebSend.Handle(method, target, body == null ? "" : System.Text.Json.JsonSerializer.Serialize(body)))!.Value;
+        return (status, System.Text.Json.JsonDocument.Parse(json).RootElement.Clone());
+    }
+
+    /// <summary>Types a path into Mono's file dialog and opens it.</summary>
+    public Screen Pick(string path) => Click("Open", f => All(f).OfType<ComboBox>().First(b => b.DropDownStyle == ComboBoxStyle.DropDown).Text = path);
 }
