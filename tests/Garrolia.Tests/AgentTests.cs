@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.Net;
+using SpookyDispatch;
+using static Garrolia.Tests.Computer;
+
+namespace Garrolia.Tests;
+
+/// <summary>The agent as it runs (its own process, from the layout), and the safety-code dialog GarroliaLink asks through.</summary>
+public class AgentTests : IClassFixture<Computer>
+{
+    readonly Computer _c;
+    public AgentTests(Computer c) => _c = c;
+
+    [Fact]
+    public void TheAgentAnswersTheLocalWebApiAndASecondOneEnds()
+    {
+        using var http = new HttpClient();
+        string Get(string path, out HttpStatusCode code)
+        {
+            var r = http.GetAsync("http://127.0.0.1:" + _c.Port + path).Result;
+            code = r.StatusCode;
+            return r.Content.ReadAsStringAsync().Result;
+        }
+        Assert.Contains("\"status\":\"ok\"", Get("/spooky/call/hello", out var c1));
+        Assert.Contains("\"pin\":", Get("/spooky/pin/status", out _));
+        Assert.Contains("\"word\":", Get("/spooky/security", out _));
+        Get("/spooky/nothing-here", out var c4);
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.NotFound), (c1, c4));
+        var pre = new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:" + _c.Port + "/spooky/send");
+        pre.Headers.Add("Origin", "https://caltaro.com");
+        Assert.Equal("https://caltaro.com", http.SendAsync(pre).Result.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        using var second = _c.Start("mono", Path.Combine(Layout, "Garrolia.exe"), "agent");
+        Assert.True(second.WaitForExit(30000));
+        Assert.Equal(0, second.ExitCode);
+    }
+
+    static string Confirm(Screen s, params string[] args)
+    {
+        var was = Console.Out;
+        var sw = new StringWriter();
+        Console.SetOut(sw);
+        try { s.Main(new[] { "confirm" }.Concat(args).ToArray()); }
+        finally { Console.SetOut(was); }
+        return sw.ToString();
+    }
+
+    [Fact]
+    public void ConfirmPrintsWhoWasConfirmedAndNothingWhenDeclined()
+    {
+        var yes = new Screen().Click("The codes match", f =>
+        {
+            Screen.Named<TextBox>(f, "name").Text = "Jo";
+            Screen.Named<TextBox>(f, "email").Text = "jo@example.com";
+        });
+        Assert.StartsWith("OK\tJo\tjo@example.com", Confirm(yes, "new", "receive", "1234-5678-9012", "ABCD-EF01-2345", "", "", ""));
+        Assert.Contains("1234-5678-9012", yes.Said);
+
+        var no = new Screen().Click("No");
+        Assert.Equal("", Confirm(no, "verify", "send", "1111-2222-3333", "ABCD-EF01-2345", "Jo", "jo@example.com", ""));
+        var show = new Screen().Click("OK");
+        Assert.Equal("", Confirm(show, "show", "send", "1111-2222-3333", "ABCD-EF01-2345", "", "", ""));
+        Assert.Contains("1111-2222-3333", show.Said);
+    }
+
+    [Fact]
+    public void TheFirstRunWithoutAKeyOpensTheSetupWindow()
+    {
+        var dk = Path.Combine(Home, ".config", ".sys_core", "cache.dk");
+        File.Move(dk, dk + ".away");
+        try
+        {
+            var f = Path.Combine(Home, "first.txt");
+            File.WriteAllText(f, "x");
+            var s = new Screen().On("Set up SPookY on this computer", w => w.Close()).Click("Yes");
+            Assert.Equal(0, s.Main(f));
+            Assert.Contains("Set up SPookY on this computer", s.Said);
+        }
+        finally { File.Move(dk + ".away", dk); }
+    }
+}
