@@ -1,6 +1,6 @@
 // STAND-IN for System.Threading.Mutex: Mono keeps a named mutex inside its own process, while the programs
 // use one to find each other (a running agent, a running player, one gather per selection). Here a named
-// mutex is an exclusive lock (flock) on a file named after it in a folder of this user's, which the system
+// mutex is an exclusive lock (flock) on a file named after it in a folder of this user's session, which the system
 // lets go when its holder ends; a mutex without a name stays within the process. Only the members the code
 // calls. Compiled into the net48 builds only.
 using System.Runtime.InteropServices;
@@ -19,7 +19,10 @@ namespace System.Threading
 
         private static string PathOf(string name)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "spooky-locks-" + Environment.UserName);
+            // A "Local\" name belongs to one login session: here one user and home folder (each pretend
+            // computer is a home of its own).
+            var home = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)))).Substring(0, 8);
+            var dir = Path.Combine(Path.GetTempPath(), "spooky-locks-" + Environment.UserName + "-" + home);
             Directory.CreateDirectory(dir);
             return Path.Combine(dir, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name))).Substring(0, 32) + ".lock");
         }

@@ -24,7 +24,7 @@ public sealed class Computer : IDisposable
     public readonly int Port = FreePort();
     readonly Process _server, _agent;
 
-    static string Meta(string key) => typeof(Computer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value!;
+    internal static string Meta(string key) => typeof(Computer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value!;
 
     public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
@@ -49,13 +49,16 @@ public sealed class Computer : IDisposable
     }
 
     /// <summary>A program started in this HOME, with this computer's server and agent port.</summary>
-    public Process Start(string file, params string[] args)
+    public Process Start(string file, params string[] args) => StartIn(Home, Port, file, args);
+
+    /// <summary>The same, in another pretend computer's HOME with its agent's port.</summary>
+    public Process StartIn(string home, int port, string file, params string[] args)
     {
         var psi = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\"")))
-        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Home };
-        psi.EnvironmentVariables["HOME"] = Home;
+        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = home };
+        psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["SPOOKY_SERVER"] = Server ?? "";
-        psi.EnvironmentVariables["GARROLIA_AGENT_PORT"] = Port.ToString();
+        psi.EnvironmentVariables["GARROLIA_AGENT_PORT"] = port.ToString();
         return Process.Start(psi)!;
     }
 
