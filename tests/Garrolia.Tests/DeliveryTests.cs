@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using SpookyDispatch;
+using static Garrolia.Tests.Computer;
+
+namespace Garrolia.Tests;
+
+/// <summary>The agent delivering the send queue with GarroliaLink, to another pretend computer, through the server and data-channel stand-ins.</summary>
+public class DeliveryTests : IClassFixture<Computer>
+{
+    readonly Computer _c;
+    public DeliveryTests(Computer c) => _c = c;
+
+    /// <summary>The agent's own web API, which knows what its deliveries are doing.</summary>
+    (int, JsonElement) Agent(string method, string path, object? body = null)
+    {
+        using var http = new HttpClient();
+        var url = "http://127.0.0.1:" + _c.Port + path;
+        var r = method == "GET" ? http.GetAsync(url).Result : http.PostAsync(url, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")).Result;
+        return ((int)r.StatusCode, JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone());
+    }
+
+    JsonElement Waiting(string ticket) =>
+        Agent("GET", "/spooky/waiting").Item2.GetProperty("waiting").EnumerateArray().FirstOrDefault(w => w.GetProperty("ticket").GetString() == ticket);
+
+    static void PressEnterSoon() => new Thread(() =>
+    {
+        for (int i = 0; i < 10; i++)
+        {
+            Thread.Sleep(2000);
+            using var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!;
+            key.WaitForExit();
+        }
+    }) { IsBackground = true }.Start();
+
+    string Locked(string name)
+    {
+        var f = Path.Combine(Home, name);
+        File.WriteAllText(f, "for " + name);
+        Assert.Contains("Locked:", _c.Link("", "lock", f));
+        File.Delete(f);
+        return f + ".SPookY";
+    }
+
+    [Fact]
+    public void AQueuedDeliveryRunsGarroliaLinkToTheEnd()
+    {
+        var box = Locked("gift.txt");
+        Assert.Equal(0, new Screen().Click("OK").Main("deliver", box, "mo@example.com", "2h"));
+        var ticket = SendQueue.Load().Find(i => i.FilePath == box)!.Ticket;
+
+        // The agent takes it up: the server learns the ticket, and the waiting list shows it under way.
+        using var http = new HttpClient();
+        string id = "";
+        for (int i = 0; i < 60 && id == ""; i++)
+        {
+            var r = http.GetAsync(_c.Server + "/api/link/ticket/" + ticket).Result;
+            if (r.IsSuccessStatusCode) id = JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("id").GetString()!;
+            else Thread.Sleep(500);
+        }
+        Assert.NotEqual("", id);
+        Assert.NotEqual("", Waiting(ticket).GetProperty("status").GetString());
+        Assert.True(SendQueue.Load().Find(i => i.FilePath == box)!.Invited);
+
+        // Mo's computer receives it; the sender confirms the code in Garrolia's dialog.
+        var home3 = Path.Combine(Path.GetTempPath(), "spooky-garrolia-mo-" + Guid.NewGuid().ToString("n").Substring(0, 6));
+        Directory.CreateDirectory(home3);
+        var link = Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe");
+        using (var setup = _c.StartIn(home3, 0, link, "setup", "restore"))
+        {
+            setup.StandardInput.WriteLine(global::SpookyKeys.RecoveryCode.New()); setup.StandardInput.Close(); setup.WaitForExit();
+        }
+        PressEnterSoon();
+        using var recv = _c.StartIn(home3, 0, link, "receive", id);
+        recv.StandardInput.Write("Y\nSender\nsender@example.com\nsender@example.com\n");
+        recv.StandardInput.Close();
+        var said = recv.StandardOutput.ReadToEnd();
+        recv.WaitForExit();
+        Assert.Equal(0, recv.ExitCode);
+        Assert.Single(Directory.GetFiles(Path.Combine(home3, "SPookY Inbox")));
+
+        // Delivered: off the queue, and the server heard it arrived.
+        for (int i = 0; i < 40 && SendQueue.Load().Exists(x => x.FilePath == box); i++) Thread.Sleep(500);
+        Assert.DoesNotContain(SendQueue.Load(), x => x.FilePath == box);
+        Assert.Equal(System.Net.HttpStatusCode.Conflict, http.GetAsync(_c.Server + "/api/link/ticket/" + ticket).Result.StatusCode);
+    }
+
+    [Fact]
+    public void CancelStopsADeliveryAndShredsItsFile()
+    {
+        var box = Locked("late.txt");
+        Assert.Equal(0, new Screen().Click("OK").Main("deliver", box, "ned@example.com", "open"));
+        var ticket = SendQueue.Load().Find(i => i.FilePath == box)!.Ticket;
+        for (int i = 0; i < 60 && (Waiting(ticket).ValueKind != JsonValueKind.Object || Waiting(ticket).GetProperty("status").GetString() == ""); i++) Thread.Sleep(500);
+        Assert.Equal(200, Agent("POST", "/spooky/cancel", new { ticket }).Item1);
+        Assert.DoesNotContain(SendQueue.Load(), x => x.FilePath == box);
+        Assert.False(File.Exists(box));
+    }
+}
