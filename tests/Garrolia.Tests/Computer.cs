@@ -45,6 +45,8 @@ public sealed class Computer : IDisposable
 
     public void Dispose()
     {
+        // What the agent started (deliveries still waiting for an answer) goes with it.
+        try { using var kids = Process.Start(new ProcessStartInfo("pkill", "-P " + _agent.Id) { UseShellExecute = false })!; kids.WaitForExit(); } catch { }
         foreach (var p in new[] { _agent, _server }) { try { p.Kill(); } catch { } p.Dispose(); }
     }
 
