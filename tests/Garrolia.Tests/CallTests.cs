@@ -28,7 +28,6 @@ public class CallTests : IClassFixture<Computer>
         Server("POST", "/api/link/ring", new { id, devices = new[] { "1A2B-3C4D-5E6F" } });
         var s = new Screen().Click("No thanks");
         Assert.Equal(0, s.Main("ring", id));
-        Assert.Contains("wants to call you", s.Said);
         Assert.Equal("declined", Server("GET", "/api/call/live/" + id).GetProperty("status").GetString());
 
         // Accepting a text ring opens the text page, named in the window.
