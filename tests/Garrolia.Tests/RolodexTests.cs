@@ -116,6 +116,24 @@ public class RolodexTests : IClassFixture<Computer>
     }
 
     [Fact]
+    public void BackupIsSavedWhereChosenThenUpdatedInPlace()
+    {
+        DeviceOf("Gia", "gia@example.com");
+        var file = Path.Combine(Home, "stick", "Rolodex.SPookY");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        var s = new Screen().Click("Save", f => Screen.All(f).OfType<ComboBox>().First(b => b.DropDownStyle == ComboBoxStyle.DropDown).Text = file);
+        var (status, j) = s.Route("POST", "/spooky/rolodex/backup", new { update = false });
+        Assert.Equal((200, "ok"), (status, j.GetProperty("ok").GetString()));
+        Assert.StartsWith("SPKROL", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 6));
+        Assert.True(new Screen().Route("GET", "/spooky/rolodex").Json.GetProperty("backup").GetProperty("reachable").GetBoolean());
+
+        var before = File.ReadAllBytes(file);
+        DeviceOf("Hugo", "hugo@example.com");
+        Assert.Equal(200, new Screen().Route("POST", "/spooky/rolodex/backup", new { update = true }).Status);
+        Assert.NotEqual(before, File.ReadAllBytes(file));
+    }
+
+    [Fact]
     public void TheRolodexWindowListsPeopleAndRemovesOne()
     {
         DeviceOf("Finn", "finn@example.com");
