@@ -80,15 +80,6 @@ public class CallSigningTests : IClassFixture<Computer>
         return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone();
     }
 
-    static void PressEnterSoon() => new Thread(() =>
-    {
-        for (int i = 0; i < 8; i++)
-        {
-            Thread.Sleep(1500);
-            using var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!;
-            key.WaitForExit();
-        }
-    }) { IsBackground = true }.Start();
 
     [Fact]
     public void TwoComputersSignCheckAndConfirmACall()
@@ -123,13 +114,12 @@ public class CallSigningTests : IClassFixture<Computer>
             Assert.Equal("bad", Post(port2, "/spooky/call/check", new { role = "caller", offer = o, answer = a }).GetProperty("status").GetString());
 
             // The caller confirms the safety code in its dialog; the callee's device joins lee's card.
-            PressEnterSoon();
+            using var enter = PressEnter();
             var confirmed = Post(_c.Port, "/spooky/call/confirm", new { role = "caller", offer = o, answer = a, email = "lee@example.com" });
             Assert.Equal(("ok", true), (confirmed.GetProperty("status").GetString(), confirmed.GetProperty("saved").GetBoolean()));
             Assert.Equal(caller.GetProperty("device").GetString(), SpookyDispatch.Rolodex.DevicesOf("lee@example.com")[0].Id);
             // Now the Rolodex vouches for it: no prompt, unless the code is asked to be shown.
             Assert.Equal("auto", Post(_c.Port, "/spooky/call/confirm", new { role = "caller", offer = o, answer = a, email = "lee@example.com" }).GetProperty("auto").GetString());
-            PressEnterSoon();
             Assert.Equal("ok", Post(_c.Port, "/spooky/call/show", new { role = "caller", offer = o, answer = a, email = "lee@example.com" }).GetProperty("status").GetString());
         }
         finally { try { agent2.Kill(); } catch { } }

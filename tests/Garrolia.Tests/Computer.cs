@@ -77,6 +77,18 @@ public sealed class Computer : IDisposable
         return p.ExitCode;
     }
 
+    /// <summary>A person pressing Enter every two seconds (each window's default button), until disposed.</summary>
+    public static IDisposable PressEnter()
+    {
+        var stop = new CancellationTokenSource();
+        new Thread(() =>
+        {
+            while (!stop.Token.WaitHandle.WaitOne(2000))
+                using (var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!) key.WaitForExit();
+        }) { IsBackground = true }.Start();
+        return stop;
+    }
+
     /// <summary>GarroliaLink from the layout, run to the end.</summary>
     public string Link(string input, params string[] args)
     {

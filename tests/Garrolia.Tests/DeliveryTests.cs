@@ -25,15 +25,6 @@ public class DeliveryTests : IClassFixture<Computer>
     JsonElement Waiting(string ticket) =>
         Agent("GET", "/spooky/waiting").Item2.GetProperty("waiting").EnumerateArray().FirstOrDefault(w => w.GetProperty("ticket").GetString() == ticket);
 
-    static void PressEnterSoon() => new Thread(() =>
-    {
-        for (int i = 0; i < 10; i++)
-        {
-            Thread.Sleep(2000);
-            using var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!;
-            key.WaitForExit();
-        }
-    }) { IsBackground = true }.Start();
 
     string Locked(string name)
     {
@@ -72,7 +63,7 @@ public class DeliveryTests : IClassFixture<Computer>
         {
             setup.StandardInput.WriteLine(global::SpookyKeys.RecoveryCode.New()); setup.StandardInput.Close(); setup.WaitForExit();
         }
-        PressEnterSoon();
+        using var enter = PressEnter();
         using var recv = _c.StartIn(home3, 0, link, "receive", id);
         recv.StandardInput.Write("Y\nSender\nsender@example.com\nsender@example.com\n");
         recv.StandardInput.Close();
