@@ -6,6 +6,8 @@ using SpookyKeys;
 
 // One pretend computer for the whole process (Mono reads HOME once; kolinahr.runsettings sets it).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The starts come first: a player window made in this process keeps listening on the queue pipe after it closes.
+[assembly: TestCollectionOrderer("Kolinahr.Tests.StartsFirst", "Kolinahr.Tests")]
 
 namespace Kolinahr.Tests;
 
@@ -93,4 +95,11 @@ public sealed class Computer
     /// <summary>A mouse button let go at x on a control, as the user does on the player's bars.</summary>
     public static void ReleaseAt(Control c, int x) =>
         typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0) });
+}
+
+/// <summary>Runs the StartTests collection before the others.</summary>
+public sealed class StartsFirst : Xunit.ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains("StartTests") ? 0 : 1).ThenBy(c => c.DisplayName);
 }
