@@ -11,15 +11,6 @@ public class CommandTests : IClassFixture<Computer>
     readonly Computer _c;
     public CommandTests(Computer c) => _c = c;
 
-    static string NewFile(string name, string text)
-    {
-        var dir = Path.Combine(Home, "work-" + Guid.NewGuid().ToString("n").Substring(0, 6));
-        Directory.CreateDirectory(dir);
-        var f = Path.Combine(dir, name);
-        File.WriteAllText(f, text);
-        return f;
-    }
-
     [Fact]
     public void LockThenUnlockAFile()
     {

@@ -50,6 +50,18 @@ public sealed class Computer : IDisposable
         foreach (var p in new[] { _agent, _server }) { try { p.Kill(); } catch { } p.Dispose(); }
     }
 
+    /// <summary>A file of this name, in a folder of its own under this HOME.</summary>
+    public static string NewFile(string name, byte[] bytes)
+    {
+        var dir = Path.Combine(Home, "files-" + Guid.NewGuid().ToString("n").Substring(0, 6));
+        Directory.CreateDirectory(dir);
+        var f = Path.Combine(dir, name);
+        File.WriteAllBytes(f, bytes);
+        return f;
+    }
+
+    public static string NewFile(string name, string text) => NewFile(name, System.Text.Encoding.UTF8.GetBytes(text));
+
     /// <summary>A program started in this HOME, with this computer's server and agent port.</summary>
     public Process Start(string file, params string[] args) => StartIn(Home, Port, file, args);
 
