@@ -76,6 +76,9 @@ public class DeliveryTests : IClassFixture<Computer>
         for (int i = 0; i < 40 && SendQueue.Load().Exists(x => x.FilePath == box); i++) Thread.Sleep(500);
         Assert.DoesNotContain(SendQueue.Load(), x => x.FilePath == box);
         Assert.Equal(System.Net.HttpStatusCode.Conflict, http.GetAsync(_c.Server + "/api/link/ticket/" + ticket).Result.StatusCode);
+        // The device GarroliaLink confirmed and saved shows in Garrolia's Rolodex page.
+        var people = new Screen().Route("GET", "/spooky/rolodex").Json.GetProperty("people").EnumerateArray();
+        Assert.Contains(people, p => p.GetProperty("email").GetString() == "mo@example.com" && p.GetProperty("verified").GetBoolean());
     }
 
     [Fact]
