@@ -50,6 +50,9 @@ public sealed class Computer : IDisposable
         foreach (var p in new[] { _agent, _server }) { try { p.Kill(); } catch { } p.Dispose(); }
     }
 
+    /// <summary>This computer's PIN, abc123, set with its recovery code unless it is set already.</summary>
+    public void HavePin() { if (!ChipKey.HasPin()) ChipKey.SetPinWithCode("abc123", Code); }
+
     /// <summary>A file of this name, in a folder of its own under this HOME.</summary>
     public static string NewFile(string name, byte[] bytes)
     {
@@ -87,6 +90,24 @@ public sealed class Computer : IDisposable
             using (var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!) key.WaitForExit();
         if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("Garrolia " + string.Join(" ", args) + " didn't end"); }
         return p.ExitCode;
+    }
+
+    /// <summary>Garrolia.exe from the layout as its own program, a person typing this into the first window of that title it shows and pressing Enter.</summary>
+    public Process Typing(string window, string text, params string[] args)
+    {
+        static string[] Windows(string keys)
+        {
+            using var x = Process.Start(new ProcessStartInfo("xdotool", keys) { UseShellExecute = false, RedirectStandardOutput = true })!;
+            var ids = x.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            x.WaitForExit();
+            return ids;
+        }
+        var before = Windows("search --onlyvisible --name \"" + window + "\"");
+        var p = Start("mono", new[] { Path.Combine(Layout, "Garrolia.exe") }.Concat(args).ToArray());
+        for (int i = 0; i < 150 && !Windows("search --onlyvisible --name \"" + window + "\"").Except(before).Any(); i++) Thread.Sleep(200);
+        Windows("type --delay 40 \"" + text + "\"");
+        Windows("key Return");
+        return p;
     }
 
     /// <summary>A person pressing Enter every two seconds (each window's default button), until disposed.</summary>
