@@ -164,8 +164,8 @@ app.MapPost("/api/call/peek", (HttpContext c) =>
             return Msg(403, "that pass's signature doesn't check out");
         lock (gate)
         {
-            // The ring's id too, so the rung device can take the offer behind it.
-            var ring = rings.FirstOrDefault(r => !r.Value.Declined && Live(r.Key) != null && r.Value.Devices.Contains(pid));
+            // The ring's id too, so the rung device can take the offer behind it. An answered offer rings no more.
+            var ring = rings.FirstOrDefault(r => !r.Value.Declined && Live(r.Key) is { Answer: null } && r.Value.Devices.Contains(pid));
             return Results.Json(new { ringing = ring.Key != null, id = ring.Key });
         }
     }

@@ -92,21 +92,32 @@ public sealed class Computer : IDisposable
         return p.ExitCode;
     }
 
+    /// <summary>xdotool run with these arguments; the lines it printed.</summary>
+    static string[] X(string args)
+    {
+        using var x = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var lines = x.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        x.WaitForExit();
+        return lines;
+    }
+
+    /// <summary>The windows up now whose title matches.</summary>
+    public static string[] Windows(string title) => X("search --onlyvisible --name \"" + title + "\"");
+
+    /// <summary>A person waiting for a window of that title that wasn't up before, then pressing these keys (typing the text first).</summary>
+    public static void Answer(string title, string[] before, string text, string keys = "Return")
+    {
+        for (int i = 0; i < 300 && !Windows(title).Except(before).Any(); i++) Thread.Sleep(200);
+        if (text != "") X("type --delay 40 \"" + text + "\"");
+        X("key --delay 100 " + keys);
+    }
+
     /// <summary>Garrolia.exe from the layout as its own program, a person typing this into the first window of that title it shows and pressing Enter.</summary>
     public Process Typing(string window, string text, params string[] args)
     {
-        static string[] Windows(string keys)
-        {
-            using var x = Process.Start(new ProcessStartInfo("xdotool", keys) { UseShellExecute = false, RedirectStandardOutput = true })!;
-            var ids = x.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            x.WaitForExit();
-            return ids;
-        }
-        var before = Windows("search --onlyvisible --name \"" + window + "\"");
+        var before = Windows(window);
         var p = Start("mono", new[] { Path.Combine(Layout, "Garrolia.exe") }.Concat(args).ToArray());
-        for (int i = 0; i < 150 && !Windows("search --onlyvisible --name \"" + window + "\"").Except(before).Any(); i++) Thread.Sleep(200);
-        Windows("type --delay 40 \"" + text + "\"");
-        Windows("key Return");
+        Answer(window, before, text);
         return p;
     }
 

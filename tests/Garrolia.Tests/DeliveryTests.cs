@@ -82,6 +82,51 @@ public class DeliveryTests : IClassFixture<Computer>
     }
 
     [Fact]
+    public void ASendThatRingsThisDeviceArrivesWhenAcceptedAndEndsWhenDeclined()
+    {
+        // The device the agent peeks for: the one its peek pass names.
+        string device;
+        using (var pass = JsonDocument.Parse(AccountRings.PassFileText()!))
+        {
+            var hex = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Convert.FromBase64String(pass.RootElement.GetProperty("phone").GetString()!)), 0, 6).Replace("-", "");
+            device = hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4);
+        }
+        // The sender: another pretend computer, ringing that device with files of its own.
+        var home = Path.Combine(Path.GetTempPath(), "spooky-garrolia-rae-" + Guid.NewGuid().ToString("n").Substring(0, 6));
+        Directory.CreateDirectory(home);
+        var link = Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe");
+        Process Link(string input, params string[] args)
+        {
+            var p = _c.StartIn(home, 0, link, args);
+            p.StandardInput.Write(input); p.StandardInput.Close();
+            return p;
+        }
+        Link(global::SpookyKeys.RecoveryCode.New() + "\n", "setup", "restore").WaitForExit();
+        string Box(string name) { File.WriteAllText(Path.Combine(home, name), "for you"); Link("", "lock", Path.Combine(home, name)).WaitForExit(); return Path.Combine(home, name + ".SPookY"); }
+
+        // Accept on the card: GarroliaLink receives it here, its question in Garrolia's safety-code window.
+        var cards = Windows("SPookY: files for you");
+        var codes = Windows("^SPookY safety code");
+        using (var send = Link("Y\nRae\nrae@example.com\nrae@example.com\n", "send", Box("rung.txt"), "--devices", device))
+        {
+            Answer("SPookY: files for you", cards, "");
+            Answer("^SPookY safety code", codes, "Ann\tann@example.com");
+            Assert.True(send.WaitForExit(90000));
+            Assert.Equal(0, send.ExitCode);
+        }
+        Assert.Single(Directory.GetFiles(Path.Combine(Home, "SPookY Inbox"), "rung*"));
+
+        // No thanks: the sender hears it and ends with exit 4.
+        cards = Windows("SPookY: files for you");
+        using (var send = Link("", "send", Box("unwanted.txt"), "--devices", device))
+        {
+            Answer("SPookY: files for you", cards, "", "Tab Return");
+            Assert.True(send.WaitForExit(90000));
+            Assert.Equal(4, send.ExitCode);
+        }
+    }
+
+    [Fact]
     public void CancelStopsADeliveryAndShredsItsFile()
     {
         var box = Locked("late.txt");
