@@ -72,9 +72,13 @@ public class AgentTests : IClassFixture<Computer>
         {
             var f = Path.Combine(Home, "first.txt");
             File.WriteAllText(f, "x");
-            var s = new Screen().On("Set up SPookY on this computer", w => w.Close()).Click("Yes");
+            // A new key's recovery code is printed before the window is closed.
+            using var printer = new Printer();
+            var s = new Screen().Click("I'm new to SPookY on this computer\nI don't have a recovery code for it yet").Click("Print it").Click("OK")
+                .On("Set up SPookY on this computer", w => w.Close()).Click("Yes");
             Assert.Equal(0, s.Main(f));
             Assert.Contains("Set up SPookY on this computer", s.Said);
+            Assert.StartsWith("Paper ", printer.Printed);
         }
         finally { File.Move(dk + ".away", dk); }
     }

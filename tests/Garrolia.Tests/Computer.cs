@@ -143,3 +143,36 @@ public sealed class Computer : IDisposable
         return text;
     }
 }
+
+/// <summary>
+/// The printer, a device: a CUPS server of the test's own (Debian's cupsd) on a socket in a temp folder, with
+/// one raw queue, Paper, whose jobs go to /dev/null. Its page log has a line for each job printed.
+/// </summary>
+public sealed class Printer : IDisposable
+{
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "spooky-printer-" + Guid.NewGuid().ToString("n").Substring(0, 6));
+    readonly Process _cupsd;
+    string Socket => Path.Combine(_dir, "cups.sock");
+
+    public Printer()
+    {
+        foreach (var d in new[] { "spool", "tmp", "cache", "state" }) Directory.CreateDirectory(Path.Combine(_dir, d));
+        File.WriteAllText(Path.Combine(_dir, "cups-files.conf"), string.Concat(new[] { "ServerRoot ", "RequestRoot spool", "TempDir tmp", "CacheDir cache", "StateDir state", "ErrorLog error_log", "PageLog page_log" }
+            .Select(l => l.Split(' ')[0] + " " + Path.Combine(_dir, l.Split(' ')[1]) + "\n")));
+        File.WriteAllText(Path.Combine(_dir, "cupsd.conf"), "Listen " + Socket + "\nWebInterface No\nBrowsing No\n<Location />\n  Order allow,deny\n  Allow all\n</Location>\n" +
+            "<Policy default>\n  <Limit All>\n    Order allow,deny\n    Allow all\n  </Limit>\n</Policy>\n");
+        _cupsd = Process.Start(new ProcessStartInfo("/usr/sbin/cupsd", "-f -c " + _dir + "/cupsd.conf -s " + _dir + "/cups-files.conf") { UseShellExecute = false })!;
+        for (int i = 0; i < 50 && !File.Exists(Socket); i++) Thread.Sleep(100);
+        using (var add = Process.Start(new ProcessStartInfo("lpadmin", "-h " + Socket + " -p Paper -E -v file:///dev/null -m raw") { UseShellExecute = false, RedirectStandardError = true })!)
+            add.WaitForExit();
+        Environment.SetEnvironmentVariable("CUPS_SERVER", Socket);
+    }
+
+    /// <summary>The page log: a line a job.</summary>
+    public string Printed
+    {
+        get { var log = Path.Combine(_dir, "page_log"); for (int i = 0; i < 50 && !File.Exists(log); i++) Thread.Sleep(100); return File.Exists(log) ? File.ReadAllText(log) : ""; }
+    }
+
+    public void Dispose() { Environment.SetEnvironmentVariable("CUPS_SERVER", null); try { _cupsd.Kill(); } catch { } _cupsd.Dispose(); }
+}
