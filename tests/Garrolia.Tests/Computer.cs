@@ -133,6 +133,31 @@ public sealed class Computer : IDisposable
         return stop;
     }
 
+    /// <summary>Another pretend computer: a HOME of its own, set up by GarroliaLink with a new recovery code.</summary>
+    public string Another(string who)
+    {
+        var home = Path.Combine(Path.GetTempPath(), "spooky-garrolia-" + who + "-" + Guid.NewGuid().ToString("n").Substring(0, 6));
+        Directory.CreateDirectory(home);
+        using (var setup = LinkIn(home, RecoveryCode.New() + "\n", "setup", "restore")) setup.WaitForExit();
+        return home;
+    }
+
+    /// <summary>GarroliaLink from the layout in that HOME, given this input.</summary>
+    public Process LinkIn(string home, string input, params string[] args)
+    {
+        var p = StartIn(home, 0, Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe"), args);
+        p.StandardInput.Write(input); p.StandardInput.Close();
+        return p;
+    }
+
+    /// <summary>A file of that HOME, locked by its GarroliaLink; the box.</summary>
+    public string LockedIn(string home, string name)
+    {
+        File.WriteAllText(Path.Combine(home, name), "for " + name);
+        using (var p = LinkIn(home, "", "lock", Path.Combine(home, name))) p.WaitForExit();
+        return Path.Combine(home, name + ".SPookY");
+    }
+
     /// <summary>GarroliaLink from the layout, run to the end.</summary>
     public string Link(string input, params string[] args)
     {

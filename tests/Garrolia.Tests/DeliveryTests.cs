@@ -56,17 +56,9 @@ public class DeliveryTests : IClassFixture<Computer>
         Assert.True(SendQueue.Load().Find(i => i.FilePath == box)!.Invited);
 
         // Mo's computer receives it; the sender confirms the code in Garrolia's dialog.
-        var home3 = Path.Combine(Path.GetTempPath(), "spooky-garrolia-mo-" + Guid.NewGuid().ToString("n").Substring(0, 6));
-        Directory.CreateDirectory(home3);
-        var link = Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe");
-        using (var setup = _c.StartIn(home3, 0, link, "setup", "restore"))
-        {
-            setup.StandardInput.WriteLine(global::SpookyKeys.RecoveryCode.New()); setup.StandardInput.Close(); setup.WaitForExit();
-        }
+        var home3 = _c.Another("mo");
         using var enter = PressEnter();
-        using var recv = _c.StartIn(home3, 0, link, "receive", id);
-        recv.StandardInput.Write("Y\nSender\nsender@example.com\nsender@example.com\n");
-        recv.StandardInput.Close();
+        using var recv = _c.LinkIn(home3, "Y\nSender\nsender@example.com\nsender@example.com\n", "receive", id);
         var said = recv.StandardOutput.ReadToEnd();
         recv.WaitForExit();
         Assert.Equal(0, recv.ExitCode);
@@ -92,22 +84,12 @@ public class DeliveryTests : IClassFixture<Computer>
             device = hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4);
         }
         // The sender: another pretend computer, ringing that device with files of its own.
-        var home = Path.Combine(Path.GetTempPath(), "spooky-garrolia-rae-" + Guid.NewGuid().ToString("n").Substring(0, 6));
-        Directory.CreateDirectory(home);
-        var link = Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe");
-        Process Link(string input, params string[] args)
-        {
-            var p = _c.StartIn(home, 0, link, args);
-            p.StandardInput.Write(input); p.StandardInput.Close();
-            return p;
-        }
-        Link(global::SpookyKeys.RecoveryCode.New() + "\n", "setup", "restore").WaitForExit();
-        string Box(string name) { File.WriteAllText(Path.Combine(home, name), "for you"); Link("", "lock", Path.Combine(home, name)).WaitForExit(); return Path.Combine(home, name + ".SPookY"); }
+        var home = _c.Another("rae");
 
         // Accept on the card: GarroliaLink receives it here, its question in Garrolia's safety-code window.
         var cards = Windows("SPookY: files for you");
         var codes = Windows("^SPookY safety code");
-        using (var send = Link("Y\nRae\nrae@example.com\nrae@example.com\n", "send", Box("rung.txt"), "--devices", device))
+        using (var send = _c.LinkIn(home, "Y\nRae\nrae@example.com\nrae@example.com\n", "send", _c.LockedIn(home, "rung.txt"), "--devices", device))
         {
             Answer("SPookY: files for you", cards, "");
             Answer("^SPookY safety code", codes, "Ann\tann@example.com");
@@ -118,7 +100,7 @@ public class DeliveryTests : IClassFixture<Computer>
 
         // No thanks: the sender hears it and ends with exit 4.
         cards = Windows("SPookY: files for you");
-        using (var send = Link("", "send", Box("unwanted.txt"), "--devices", device))
+        using (var send = _c.LinkIn(home, "", "send", _c.LockedIn(home, "unwanted.txt"), "--devices", device))
         {
             Answer("SPookY: files for you", cards, "", "Tab Return");
             Assert.True(send.WaitForExit(90000));
