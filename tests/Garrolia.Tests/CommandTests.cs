@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using SpookyDispatch;
 using SpookyKeys;
@@ -109,12 +108,9 @@ public class CommandTests : IClassFixture<Computer>
         var song = LockWithPin(NewFile("hum.mp3", new byte[4096]));
         using (var run = _c.Typing("^SPookY$", "abc123", song))
             Assert.True(run.WaitForExit(60000) && run.ExitCode == 0);
-        var player = Directory.GetDirectories("/proc").FirstOrDefault(p =>
-        {
-            try { var cmd = File.ReadAllText(p + "/cmdline"); return cmd.Contains("Kolinahr.exe") && cmd.Contains(song + "\0--pin-stdin"); } catch { return false; }
-        });
+        var player = Player(song + "\0--pin-stdin");
         Assert.NotNull(player);
-        Process.GetProcessById(int.Parse(Path.GetFileName(player!))).Kill();
+        player!.Kill();
     }
 
     [Fact]

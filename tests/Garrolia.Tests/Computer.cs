@@ -86,8 +86,7 @@ public sealed class Computer : IDisposable
     public int Garrolia(int enters, params string[] args)
     {
         using var p = Start("mono", new[] { Path.Combine(Layout, "Garrolia.exe") }.Concat(args).ToArray());
-        for (int i = 0; i < enters && !p.WaitForExit(2500); i++)
-            using (var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!) key.WaitForExit();
+        for (int i = 0; i < enters && !p.WaitForExit(2500); i++) X("key Return");
         if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("Garrolia " + string.Join(" ", args) + " didn't end"); }
         return p.ExitCode;
     }
@@ -127,8 +126,7 @@ public sealed class Computer : IDisposable
         var stop = new CancellationTokenSource();
         new Thread(() =>
         {
-            while (!stop.Token.WaitHandle.WaitOne(2000))
-                using (var key = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!) key.WaitForExit();
+            while (!stop.Token.WaitHandle.WaitOne(2000)) X("key Return");
         }) { IsBackground = true }.Start();
         return stop;
     }
@@ -158,11 +156,25 @@ public sealed class Computer : IDisposable
         return Path.Combine(home, name + ".SPookY");
     }
 
+    /// <summary>The Kolinahr that a Garrolia started, found by its command line, waited for up to ten seconds.</summary>
+    public static Process? Player(string commandLine)
+    {
+        for (int i = 0; i < 50; i++)
+        {
+            var found = Directory.GetDirectories("/proc").FirstOrDefault(d =>
+            {
+                try { var cmd = File.ReadAllText(d + "/cmdline"); return cmd.Contains("Kolinahr.exe") && cmd.Contains(commandLine); } catch { return false; }
+            });
+            if (found != null) return Process.GetProcessById(int.Parse(Path.GetFileName(found)));
+            Thread.Sleep(200);
+        }
+        return null;
+    }
+
     /// <summary>GarroliaLink from the layout, run to the end.</summary>
     public string Link(string input, params string[] args)
     {
-        using var p = Start(Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe"), args);
-        p.StandardInput.Write(input); p.StandardInput.Close();
+        using var p = LinkIn(Home, input, args);
         var text = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return text;

@@ -79,10 +79,7 @@ public class DeliveryTests : IClassFixture<Computer>
         // The device the agent peeks for: the one its peek pass names.
         string device;
         using (var pass = JsonDocument.Parse(AccountRings.PassFileText()!))
-        {
-            var hex = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Convert.FromBase64String(pass.RootElement.GetProperty("phone").GetString()!)), 0, 6).Replace("-", "");
-            device = hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4);
-        }
+            device = DeviceKey.IdOf(Convert.FromBase64String(pass.RootElement.GetProperty("phone").GetString()!));
         // The sender: another pretend computer, ringing that device with files of its own.
         var home = _c.Another("rae");
 
