@@ -106,6 +106,8 @@ static class Agent
         tick.Tick += (s, e) =>
         {
             AccountRings.Tick();
+            // A key made after the agent started (the first-run setup) gets its peek pass here.
+            if (AccountRings.PassFileText() == null && Program.FindNodeKey() != null) AccountRings.WritePass();
             WorkQueue();
             CheckRings();
         };
@@ -165,6 +167,9 @@ static class Agent
             res.AddHeader("Access-Control-Allow-Origin", PageOrigin);
             res.AddHeader("Access-Control-Allow-Methods", "GET, POST");
             res.AddHeader("Access-Control-Allow-Headers", "Content-Type");
+            // Only the send page acts through this API: a request from any other web page is refused.
+            var origin = c.Request.Headers["Origin"];
+            if (origin != null && origin != PageOrigin) { res.StatusCode = 403; return; }
             if (c.Request.HttpMethod == "OPTIONS") { res.StatusCode = 204; return; }
             string body;
             using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
@@ -207,7 +212,7 @@ static class Agent
         if (why != null) Say(why);
     }
 
-    static string LinkExe()
+    internal static string LinkExe()
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "GarroliaLink", "GarroliaLink.exe");
         return File.Exists(exe) ? exe : "GarroliaLink.exe";

@@ -128,18 +128,19 @@ static class ConfirmDialog
                 new Label { Text = "Their email", Left = 12, Top = 228, Width = 456 }, mailBox,
             });
         int y = f.ClientSize.Height - 48;
-        var yes = new Button { Text = show ? "OK" : "The codes match", Left = show ? 356 : 176, Top = y, Width = show ? 112 : 180, Height = 36, DialogResult = DialogResult.OK, Name = "yes" };
+        var yes = new Button { Text = show ? "OK" : "The codes match", Left = show ? 356 : 176, Top = y, Width = show ? 112 : 180, Height = 36, Name = "yes" };
         f.Controls.Add(yes);
         f.AcceptButton = yes;
+        yes.Click += (s, e) =>
+        {
+            if (person && !Regex.IsMatch(mailBox.Text.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) { mailBox.Focus(); return; }
+            f.DialogResult = DialogResult.OK;
+        };
         if (!show)
         {
             var no = new Button { Text = "No", Left = 368, Top = y, Width = 100, Height = 36, DialogResult = DialogResult.Cancel, Name = "no" };
             f.Controls.Add(no);
             f.CancelButton = no;
-            yes.Click += (s, e) =>
-            {
-                if (person && !Regex.IsMatch(mailBox.Text.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) { f.DialogResult = DialogResult.None; mailBox.Focus(); }
-            };
         }
         if (f.ShowDialog() != DialogResult.OK || show) return 0;
         Console.WriteLine("OK\t" + (person ? nameBox.Text.Trim() : name) + "\t" + (person ? mailBox.Text.Trim() : email));

@@ -5,8 +5,8 @@ using SpookyKeys;
 namespace SpookyDispatch;
 
 /// <summary>
-/// This computer's SPookY identity for the app: the node key and the signing key, both kept by the chip
-/// (ChipKey), and the safety-code prompt.
+/// This computer's SPookY identity for the app: the node key kept by the chip (ChipKey), the device's
+/// signing key (DeviceKey, the one GarroliaLink signs with: the chip's on Windows), and the safety-code prompt.
 /// </summary>
 static class Platform
 {
@@ -16,21 +16,19 @@ static class Platform
     public static byte[]? MyPublicKey()
     {
         if (NodeKey() == null) return null;
-        using var key = ChipKey.SigningKey(out _);
-        return key?.ExportSubjectPublicKeyInfo();
+        return DeviceKey.Load() ? DeviceKey.PublicKey : null;
     }
 
-    /// <summary>Signs with the chip's key: P-256 ECDSA over SHA-256, in IEEE P1363 form, as the call pages check it.</summary>
+    /// <summary>Signs with the device's key: P-256 ECDSA over SHA-256, in IEEE P1363 form, as the call pages check it.</summary>
     public static bool SignForCall(byte[] data, out byte[] signature, out byte[] publicKey, out string error)
     {
         signature = Array.Empty<byte>(); publicKey = Array.Empty<byte>(); error = "";
         if (NodeKey() == null) { error = "this computer isn't set up with SPookY yet"; return false; }
         try
         {
-            using var key = ChipKey.SigningKey(out _);
-            if (key == null) { error = "the security chip didn't answer"; return false; }
-            signature = key.SignData(data, HashAlgorithmName.SHA256);
-            publicKey = key.ExportSubjectPublicKeyInfo();
+            if (!DeviceKey.Load()) { error = DeviceKey.Problem; return false; }
+            signature = DeviceKey.Sign(data);
+            publicKey = DeviceKey.PublicKey;
             return true;
         }
         catch (Exception e) { error = e.Message; return false; }

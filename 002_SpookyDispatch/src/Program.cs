@@ -1026,12 +1026,12 @@ static class Program
                     var folder = Path.Combine(dir, SpookyPackage.SafeName(stem) + " (unlocked)");
                     for (int n = 2; Directory.Exists(folder) || File.Exists(folder); n++)
                         folder = Path.Combine(dir, SpookyPackage.SafeName(stem) + " (unlocked " + n + ")");
-                    var root = Path.GetFullPath(folder) + "\\";
+                    var root = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
                     foreach (var (rel, data) in files)
                     {
                         // Nothing goes outside the new folder, whatever the stored name says
-                        var full = Path.GetFullPath(Path.Combine(folder, rel.Replace('/', '\\')));
-                        // root ends in '\' so that a sibling like "x (unlocked)2" can't pass the
+                        var full = Path.GetFullPath(Path.Combine(folder, rel.Replace('/', Path.DirectorySeparatorChar)));
+                        // root ends in the separator so that a sibling like "x (unlocked)2" can't pass the
                         // prefix test. Entries that land outside are dropped but still cleared.
                         if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         {

@@ -45,7 +45,7 @@ static class SendDialog
         foreach (var (text, _) in Lengths) len.Items.Add(text);
         len.SelectedIndex = 3;
         var check = new CheckBox { Left = 230, Top = 236, Width = 218, Height = 26, Text = "Compare a safety code", Name = "verify" };
-        var send = new Button { Text = "Send", Left = 236, Top = 300, Width = 100, Height = 36, DialogResult = DialogResult.OK, Name = "send" };
+        var send = new Button { Text = "Send", Left = 236, Top = 300, Width = 100, Height = 36, Name = "send" };
         var cancel = new Button { Text = "Cancel", Left = 348, Top = 300, Width = 100, Height = 36, DialogResult = DialogResult.Cancel };
         f.Controls.AddRange(new Control[]
         {
@@ -54,7 +54,7 @@ static class SendDialog
             new Label { Text = "Keep offering it for:", Left = 12, Top = 212, Width = 200 }, len, check, send, cancel,
         });
         f.AcceptButton = send; f.CancelButton = cancel;
-        send.Click += (s, e) => { if (to.Text.Trim().Length == 0) { f.DialogResult = DialogResult.None; to.Focus(); } };
+        send.Click += (s, e) => { if (to.Text.Trim().Length == 0) to.Focus(); else f.DialogResult = DialogResult.OK; };
         if (f.ShowDialog() != DialogResult.OK) return false;
         email = to.Text.Trim();
         ttl = Lengths[len.SelectedIndex].Seconds;

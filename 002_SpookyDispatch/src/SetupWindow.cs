@@ -175,7 +175,13 @@ static class SetupWindow
             f.UseWaitCursor = true;
             Application.DoEvents();
             // Success needs both a call that does not throw and a key that Find can then locate.
-            try { ChipKey.KeepFromCode(typed); return ChipKey.Find() != null; }
+            try
+            {
+                ChipKey.KeepFromCode(typed);
+                // Outside Windows GarroliaLink keeps a key file of its own: made from the same code, so one setup serves both.
+                if (!OperatingSystem.IsWindows()) KeepLinkKey(typed);
+                return ChipKey.Find() != null;
+            }
             catch (InvalidOperationException ex) { err.Text = ex.Message; return false; }
             catch (CryptographicException ex) { err.Text = "The security chip refused: " + ex.Message.Trim(); return false; }
             catch (Exception ex) { err.Text = "Something went wrong: " + ex.Message; return false; }
@@ -289,6 +295,19 @@ static class SetupWindow
         };
         f.ShowDialog();
         return done;
+    }
+
+    /// <summary>GarroliaLink beside Garrolia, as the agent runs it: setup restore --replace, the code on its input.</summary>
+    static void KeepLinkKey(string typed)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(Agent.LinkExe()) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { "setup", "restore", "--replace" }) psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        p.StandardInput.WriteLine(typed);
+        p.StandardInput.Close();
+        var said = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        if (!said.Contains("Done. This device is ")) throw new InvalidOperationException("GarroliaLink couldn't keep the key: " + said.Split('\n').Last());
     }
 
     /// <summary>

@@ -68,9 +68,11 @@ internal static class Gui
                     peerId, presetName ?? "", presetEmail ?? "", known ?? "" })
                 psi.ArgumentList.Add(a);
             using var p = Process.Start(psi)!;
-            // The line is read before waiting, so the helper is not left blocked on its output.
-            var outText = p.StandardOutput.ReadLine() ?? "";  // first line only
+            // The line is read while waiting, so the helper is not left blocked on its output. The wait ends
+            // when the helper exits, not at the end of its output, which a program it started may hold open.
+            var line = p.StandardOutput.ReadLineAsync();  // first line only
             p.WaitForExit();
+            var outText = line.Wait(2000) ? line.Result ?? "" : "";
             var parts = outText.Split('\t');
             // Anything else, including a failed start, counts as declined.
             if (parts.Length >= 3 && parts[0] == "OK")

@@ -3,14 +3,19 @@
  * and which this machine lacks (Dokany is a Windows file-system driver). Only the entry points DokanNet
  * calls for what GarroliaVol's service does: initialise, create a file system, close it, shut down.
  * Creating a file system makes the requested mount point exist (a folder of that name) and reports the
- * volume mounted through the operations' Mounted; closing it calls Unmounted and removes the folder.
+ * volume mounted through the operations' Mounted; closing it calls Unmounted and removes the folder with
+ * all that was put in it, as a RAM drive's contents go with it. Only a folder it made itself is removed: a
+ * mount point that is already there is refused.
  * No file requests are routed: the volume's files stay with RamFs. Built by GarroliaVol.csproj with gcc.
  */
+#define _GNU_SOURCE   /* nftw */
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
 #include <sys/stat.h>
+#include <ftw.h>
 
 typedef uint16_t wchar16;
 
@@ -64,6 +69,8 @@ int32_t DokanCreateFileSystem(Options *options, void **operations, Instance **in
     return 0;
 }
 
+static int remove_one(const char *path, const struct stat *st, int flag, struct FTW *ftw) { return remove(path); }
+
 int32_t DokanIsFileSystemRunning(Instance *in) { return in && in->running; }
 
 int32_t DokanRegisterWaitForFileSystemClosed(Instance *in, void **handle, WaitFn callback, void *context, uint32_t ms)
@@ -90,7 +97,7 @@ void DokanCloseHandle(Instance *in)
         in->running = 0;
         FileInfo info = { .DokanOptions = in->options };
         if (in->ops[OP_UNMOUNTED]) ((UnmountedFn)in->ops[OP_UNMOUNTED])(&info);
-        rmdir(in->path);
+        nftw(in->path, remove_one, 16, FTW_DEPTH | FTW_PHYS);
         if (in->wait) in->wait(in->waitContext, 0);
     }
     /* The instance itself is kept: DokanNet may still ask about it after closing it. */

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using System.Text;
+using System.Text.Json;
 using SpookyDispatch;
+using SpookyKeys;
 using static Garrolia.Tests.Computer;
 
 namespace Garrolia.Tests;
@@ -33,6 +36,77 @@ public class AgentTests : IClassFixture<Computer>
         using var second = _c.Start("mono", Path.Combine(Layout, "Garrolia.exe"), "agent");
         Assert.True(second.WaitForExit(30000));
         Assert.Equal(0, second.ExitCode);
+    }
+
+    [Fact]
+    public void TheApiActsOnlyForTheSendPagesOrigin()
+    {
+        Assert.Null(SpookyDispatch.Rolodex.AddPending("Una", "una@example.com"));
+        using var http = new HttpClient();
+        HttpStatusCode Remove(string origin)
+        {
+            var r = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + _c.Port + "/spooky/rolodex/remove") { Content = new StringContent("{\"email\":\"una@example.com\"}", Encoding.UTF8, "text/plain") };
+            r.Headers.Add("Origin", origin);
+            return http.SendAsync(r).Result.StatusCode;
+        }
+        Assert.Equal(HttpStatusCode.Forbidden, Remove("https://evil.example"));
+        Assert.Contains(SpookyDispatch.Rolodex.People(), p => p.Email == "una@example.com");
+        Assert.Equal(HttpStatusCode.OK, Remove("https://caltaro.com"));
+        Assert.DoesNotContain(SpookyDispatch.Rolodex.People(), p => p.Email == "una@example.com");
+    }
+
+    [Fact]
+    public void NoInTheSafetyCodeDialogEndsBothSidesWhileNoAgentRuns()
+    {
+        // A receiver whose Garrolia isn't running: its safety-code dialog starts the agent, which outlives it.
+        var ann = _c.Another("ann");
+        var bo = _c.Another("bo");
+        using var send = _c.LinkIn(ann, "Y\nBo\nbo@example.com\nbo@example.com\n", "send", _c.LockedIn(ann, "note.txt"));
+        string line;
+        while (!(line = send.StandardOutput.ReadLine()!).Contains("LINK ID:")) { }
+        var before = Windows("^SPookY safety code");
+        using var recv = _c.StartIn(bo, FreePort(), Path.Combine(Layout, "GarroliaLink", "GarroliaLink.exe"), "receive", line.Split(':')[1].Trim(), "--ask");
+        try
+        {
+            Answer("^SPookY safety code", before, "", "Escape");
+            Assert.True(recv.WaitForExit(30000) && send.WaitForExit(30000));
+            Assert.Equal((3, 3), (recv.ExitCode, send.ExitCode));
+        }
+        finally
+        {
+            foreach (var d in Directory.GetDirectories("/proc"))
+                try { if (File.ReadAllText(d + "/cmdline").Contains("Garrolia.exe\0agent") && File.ReadAllText(d + "/environ").Contains("HOME=" + bo + "\0")) Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill(); } catch { }
+        }
+    }
+
+    [Fact]
+    public void TheSetupWindowAloneSetsUpGarroliaLinkAsTheSameDevice()
+    {
+        // This computer before its first setup: no keys at all.
+        var keys = Path.Combine(Home, ".config", ".sys_core");
+        Directory.Move(keys, keys + ".away");
+        try
+        {
+            using (var run = _c.Start("mono", Path.Combine(Layout, "Garrolia.exe"), NewFile("first.txt", "x")))
+            {
+                ClickOn("^I have my SPookY recovery code");
+                Answer("^Welcome back$", Array.Empty<string>(), RecoveryCode.New(), "Tab");
+                ClickOn("^Continue$");
+                ClickOn("^Finish$");
+                using (PressEnter()) Assert.True(run.WaitForExit(60000));
+            }
+            var id = _c.Link("", "id").Trim();
+            Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}$", id);
+            using var http = new HttpClient();
+            http.PostAsync("http://127.0.0.1:" + _c.Port + "/spooky/me", new StringContent("{\"name\":\"Me\",\"emails\":[\"me@example.com\"]}")).Result.EnsureSuccessStatusCode();
+            using var card = JsonDocument.Parse(http.GetStringAsync("http://127.0.0.1:" + _c.Port + "/spooky/mycard").Result);
+            Assert.Equal(id, card.RootElement.GetProperty("devices")[0].GetProperty("id").GetString());
+        }
+        finally
+        {
+            if (Directory.Exists(keys)) Directory.Delete(keys, true);
+            Directory.Move(keys + ".away", keys);
+        }
     }
 
     static string Confirm(Screen s, params string[] args)

@@ -84,13 +84,8 @@ public class CallSigningTests : IClassFixture<Computer>
     [Fact]
     public void TwoComputersSignCheckAndConfirmACall()
     {
-        // The other computer: its own home, chip key and agent.
-        var home2 = Path.Combine(Path.GetTempPath(), "spooky-garrolia-callee-" + Guid.NewGuid().ToString("n").Substring(0, 6));
-        Directory.CreateDirectory(home2);
-        using (var chip = _c.StartIn(home2, 0, "mono", Meta("MonoCore"), "chip"))
-        {
-            chip.StandardInput.WriteLine(global::SpookyKeys.RecoveryCode.New()); chip.StandardInput.Close(); chip.WaitForExit();
-        }
+        // The other computer: its own home, keys and agent.
+        var home2 = _c.Another("callee");
         int port2 = FreePort();
         using var agent2 = _c.StartIn(home2, port2, "mono", Path.Combine(Layout, "Garrolia.exe"), "agent");
         try

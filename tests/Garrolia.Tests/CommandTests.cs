@@ -36,7 +36,7 @@ public class CommandTests : IClassFixture<Computer>
     static void TypePin(Form form) { var box = Screen.All(form).OfType<TextBox>().FirstOrDefault(t => t.PasswordChar == '*'); if (box != null) box.Text = "abc123"; }
 
     [Fact]
-    public void LockAFolderAsOneWorkspace()
+    public void LockAFolderAsOneWorkspaceThenUnlockIt()
     {
         var dir = Path.GetDirectoryName(NewFile("a.txt", "one"))!;
         Directory.CreateDirectory(Path.Combine(dir, "sub"));
@@ -47,6 +47,13 @@ public class CommandTests : IClassFixture<Computer>
         var box = Assert.Single(Directory.GetFiles(dir, "*", SearchOption.AllDirectories));
         Assert.EndsWith(".SPookY", box);
         Assert.StartsWith("SPKBOX", Encoding.ASCII.GetString(File.ReadAllBytes(box), 0, 6));
+
+        // Unlocked, both files come back in a new folder beside the box, with the same bytes.
+        _c.HavePin();
+        var u = new Screen().Click("Yes").Click("OK", TypePin).Click("OK");
+        Assert.Equal(0, u.Main("unlock", box));
+        var back = Path.Combine(dir, Path.GetFileNameWithoutExtension(box) + " (unlocked)");
+        Assert.Equal(new[] { "one", "two" }, new[] { "a.txt", "b.txt" }.Select(n => File.ReadAllText(Directory.GetFiles(back, n, SearchOption.AllDirectories).Single())));
     }
 
     [Fact]

@@ -103,12 +103,21 @@ public sealed class Computer : IDisposable
     /// <summary>The windows up now whose title matches.</summary>
     public static string[] Windows(string title) => X("search --onlyvisible --name \"" + title + "\"");
 
-    /// <summary>A person waiting for a window of that title that wasn't up before, then pressing these keys (typing the text first).</summary>
-    public static void Answer(string title, string[] before, string text, string keys = "Return")
+    /// <summary>A person waiting for a window of that title that wasn't up before, then pressing these keys (typing the text first); whether it came up.</summary>
+    public static bool Answer(string title, string[] before, string text, string keys = "Return")
     {
-        for (int i = 0; i < 300 && !Windows(title).Except(before).Any(); i++) Thread.Sleep(200);
+        bool up = false;
+        for (int i = 0; i < 300 && !(up = Windows(title).Except(before).Any()); i++) Thread.Sleep(200);
         if (text != "") X("type --delay 40 \"" + text + "\"");
         X("key --delay 100 " + keys);
+        return up;
+    }
+
+    /// <summary>A person clicking the control whose text matches, once it is up (under Mono each control is an X window named by its text).</summary>
+    public static void ClickOn(string text)
+    {
+        for (int i = 0; i < 300 && Windows(text).Length == 0; i++) Thread.Sleep(200);
+        X("mousemove --window " + Windows(text).First() + " 10 10 click 1");
     }
 
     /// <summary>Garrolia.exe from the layout as its own program, a person typing this into the first window of that title it shows and pressing Enter.</summary>
@@ -131,12 +140,14 @@ public sealed class Computer : IDisposable
         return stop;
     }
 
-    /// <summary>Another pretend computer: a HOME of its own, set up by GarroliaLink with a new recovery code.</summary>
+    /// <summary>Another pretend computer: a HOME of its own, its chip key and GarroliaLink's made from one new recovery code, as Garrolia's setup makes them.</summary>
     public string Another(string who)
     {
         var home = Path.Combine(Path.GetTempPath(), "spooky-garrolia-" + who + "-" + Guid.NewGuid().ToString("n").Substring(0, 6));
         Directory.CreateDirectory(home);
-        using (var setup = LinkIn(home, RecoveryCode.New() + "\n", "setup", "restore")) setup.WaitForExit();
+        var code = RecoveryCode.New() + "\n";
+        using (var chip = StartIn(home, 0, "mono", Meta("MonoCore"), "chip")) { chip.StandardInput.Write(code); chip.StandardInput.Close(); chip.WaitForExit(); }
+        using (var setup = LinkIn(home, code, "setup", "restore")) setup.WaitForExit();
         return home;
     }
 

@@ -34,7 +34,9 @@ public class SendTests : IClassFixture<Computer>
     public void SendFilesAsksWhoThenRetypesANewAddressAndQueues()
     {
         var f = NewFile("photo.txt", "a picture");
+        // Send with an empty To keeps the window open.
         var s = new Screen()
+            .Click("Send")
             .Click("Send", form => Screen.Named<ComboBox>(form, "to").Text = "hal@example.com")
             .Click("OK", form => Screen.Named<TextBox>(form, "answer").Text = "HAL@example.com")
             .Click("OK");
