@@ -106,8 +106,9 @@ static class Agent
         tick.Tick += (s, e) =>
         {
             AccountRings.Tick();
-            // A key made after the agent started (the first-run setup) gets its peek pass here.
-            if (AccountRings.PassFileText() == null && Program.FindNodeKey() != null) AccountRings.WritePass();
+            // A key made after the agent started (the first-run setup) gets its peek pass here. Find, not
+            // FindNodeKey: this runs every tick, and a key the chip won't open mustn't hold the tray for seconds.
+            if (AccountRings.PassFileText() == null && ChipKey.Find() != null) AccountRings.WritePass();
             WorkQueue();
             CheckRings();
         };
