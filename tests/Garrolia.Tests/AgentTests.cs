@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using SpookyDispatch;
 using SpookyKeys;
 using static Garrolia.Tests.Computer;
@@ -72,11 +71,7 @@ public class AgentTests : IClassFixture<Computer>
             Assert.True(recv.WaitForExit(30000) && send.WaitForExit(30000));
             Assert.Equal((3, 3), (recv.ExitCode, send.ExitCode));
         }
-        finally
-        {
-            foreach (var d in Directory.GetDirectories("/proc"))
-                try { if (File.ReadAllText(d + "/cmdline").Contains("Garrolia.exe\0agent") && File.ReadAllText(d + "/environ").Contains("HOME=" + bo + "\0")) Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill(); } catch { }
-        }
+        finally { Running(cmd => cmd.Contains("Garrolia.exe\0agent"), bo)?.Kill(); }
     }
 
     [Fact]
@@ -97,10 +92,9 @@ public class AgentTests : IClassFixture<Computer>
             }
             var id = _c.Link("", "id").Trim();
             Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}$", id);
-            using var http = new HttpClient();
-            http.PostAsync("http://127.0.0.1:" + _c.Port + "/spooky/me", new StringContent("{\"name\":\"Me\",\"emails\":[\"me@example.com\"]}")).Result.EnsureSuccessStatusCode();
-            using var card = JsonDocument.Parse(http.GetStringAsync("http://127.0.0.1:" + _c.Port + "/spooky/mycard").Result);
-            Assert.Equal(id, card.RootElement.GetProperty("devices")[0].GetProperty("id").GetString());
+            Assert.Equal(200, _c.Agent("POST", "/spooky/me", new { name = "Me", emails = new[] { "me@example.com" } }).Item1);
+            var (status, card) = _c.Agent("GET", "/spooky/mycard");
+            Assert.Equal((200, id), (status, card.GetProperty("devices")[0].GetProperty("id").GetString()));
         }
         finally
         {

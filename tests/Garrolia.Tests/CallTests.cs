@@ -48,21 +48,10 @@ public class CallTests : IClassFixture<Computer>
         Assert.Contains("\"devices\":\"meet\"", json);
 
         // Through the agent, as the page asks: the call window opens as its own program.
-        using var http = new HttpClient();
-        var r = http.PostAsync("http://127.0.0.1:" + _c.Port + "/spooky/text/start",
-            new StringContent(JsonSerializer.Serialize(new { email = "kim@example.com" }), Encoding.UTF8, "application/json")).Result;
-        Assert.Equal(System.Net.HttpStatusCode.OK, r.StatusCode);
-        string? window = null;
-        for (int i = 0; i < 60 && window == null; i++)
-        {
-            window = Directory.GetDirectories("/proc").FirstOrDefault(d =>
-            {
-                try { var cmd = File.ReadAllText(d + "/cmdline"); return cmd.Contains("Garrolia.exe\0text\0kim@example.com"); } catch { return false; }
-            });
-            Thread.Sleep(250);
-        }
+        Assert.Equal(200, _c.Agent("POST", "/spooky/text/start", new { email = "kim@example.com" }).Item1);
+        var window = Running(cmd => cmd.Contains("Garrolia.exe\0text\0kim@example.com"));
         Assert.NotNull(window);
-        Process.GetProcessById(int.Parse(Path.GetFileName(window!))).Kill();
+        window!.Kill();
         Assert.Equal(400, new Screen().Route("POST", "/spooky/call/start", new { email = "not an email" }).Status);
     }
 }

@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Text.Json;
 using System.Windows.Forms;
 using SpookyKeys;
 
@@ -167,19 +169,31 @@ public sealed class Computer : IDisposable
         return Path.Combine(home, name + ".SPookY");
     }
 
-    /// <summary>The Kolinahr that a Garrolia started, found by its command line, waited for up to ten seconds.</summary>
-    public static Process? Player(string commandLine)
+    /// <summary>A process whose command line passes the test (and, given a HOME, that runs in it), waited for up to ten seconds.</summary>
+    public static Process? Running(Func<string, bool> commandLine, string? home = null)
     {
         for (int i = 0; i < 50; i++)
         {
             var found = Directory.GetDirectories("/proc").FirstOrDefault(d =>
             {
-                try { var cmd = File.ReadAllText(d + "/cmdline"); return cmd.Contains("Kolinahr.exe") && cmd.Contains(commandLine); } catch { return false; }
+                try { return commandLine(File.ReadAllText(d + "/cmdline")) && (home == null || File.ReadAllText(d + "/environ").Contains("HOME=" + home + "\0")); } catch { return false; }
             });
             if (found != null) return Process.GetProcessById(int.Parse(Path.GetFileName(found)));
             Thread.Sleep(200);
         }
         return null;
+    }
+
+    /// <summary>The Kolinahr that a Garrolia started, found by its command line.</summary>
+    public static Process? Player(string commandLine) => Running(cmd => cmd.Contains("Kolinahr.exe") && cmd.Contains(commandLine));
+
+    /// <summary>The agent's own web API: the status and the JSON it answers.</summary>
+    public (int, JsonElement) Agent(string method, string path, object? body = null)
+    {
+        using var http = new HttpClient();
+        var url = "http://127.0.0.1:" + Port + path;
+        var r = method == "GET" ? http.GetAsync(url).Result : http.PostAsync(url, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")).Result;
+        return ((int)r.StatusCode, JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone());
     }
 
     /// <summary>GarroliaLink from the layout, run to the end.</summary>

@@ -13,17 +13,9 @@ public class DeliveryTests : IClassFixture<Computer>
     readonly Computer _c;
     public DeliveryTests(Computer c) => _c = c;
 
-    /// <summary>The agent's own web API, which knows what its deliveries are doing.</summary>
-    (int, JsonElement) Agent(string method, string path, object? body = null)
-    {
-        using var http = new HttpClient();
-        var url = "http://127.0.0.1:" + _c.Port + path;
-        var r = method == "GET" ? http.GetAsync(url).Result : http.PostAsync(url, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")).Result;
-        return ((int)r.StatusCode, JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone());
-    }
-
+    /// <summary>The agent's waiting list, which knows what its deliveries are doing.</summary>
     JsonElement Waiting(string ticket) =>
-        Agent("GET", "/spooky/waiting").Item2.GetProperty("waiting").EnumerateArray().FirstOrDefault(w => w.GetProperty("ticket").GetString() == ticket);
+        _c.Agent("GET", "/spooky/waiting").Item2.GetProperty("waiting").EnumerateArray().FirstOrDefault(w => w.GetProperty("ticket").GetString() == ticket);
 
 
     string Locked(string name)
@@ -112,7 +104,7 @@ public class DeliveryTests : IClassFixture<Computer>
         Assert.Equal(0, new Screen().Click("OK").Main("deliver", box, "ned@example.com", "open"));
         var ticket = SendQueue.Load().Find(i => i.FilePath == box)!.Ticket;
         for (int i = 0; i < 60 && (Waiting(ticket).ValueKind != JsonValueKind.Object || Waiting(ticket).GetProperty("status").GetString() == ""); i++) Thread.Sleep(500);
-        Assert.Equal(200, Agent("POST", "/spooky/cancel", new { ticket }).Item1);
+        Assert.Equal(200, _c.Agent("POST", "/spooky/cancel", new { ticket }).Item1);
         Assert.DoesNotContain(SendQueue.Load(), x => x.FilePath == box);
         Assert.False(File.Exists(box));
     }
