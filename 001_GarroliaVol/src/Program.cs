@@ -123,11 +123,12 @@ internal class MountWorker : BackgroundService
     {
         var acl = new System.IO.Pipes.PipeSecurity();
         // Authenticated users — the local user's token, which is what
-        // SPookY runs as. Deny to other tokens by not mentioning them.
+        // SPookY runs as. Deny to other tokens by not mentioning them. They may connect but not
+        // create instances of this pipe, so none of them can stand in for the service.
         acl.AddAccessRule(new System.IO.Pipes.PipeAccessRule(
             new System.Security.Principal.SecurityIdentifier(
                 System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null),
-            System.IO.Pipes.PipeAccessRights.ReadWrite | System.IO.Pipes.PipeAccessRights.CreateNewInstance
+            System.IO.Pipes.PipeAccessRights.ReadWrite
             | System.IO.Pipes.PipeAccessRights.ReadExtendedAttributes | System.IO.Pipes.PipeAccessRights.WriteExtendedAttributes
             | System.IO.Pipes.PipeAccessRights.ReadAttributes | System.IO.Pipes.PipeAccessRights.WriteAttributes
             | System.IO.Pipes.PipeAccessRights.ReadPermissions,
