@@ -114,12 +114,15 @@ internal static class AccountRings
             if (Sid == "") return;
             // Keep a pass that is still good for more than a week and was made for this account.
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            // A damaged pass is not kept: a new one is made below.
             if (File.Exists(PassFile))
-            {
-                using var old = JsonDocument.Parse(File.ReadAllText(PassFile));
-                if (old.RootElement.TryGetProperty("until", out var u) && u.GetInt64() > now + 7 * 24 * 3600
-                    && old.RootElement.TryGetProperty("name", out var n) && n.GetString() == Environment.UserName) return;
-            }
+                try
+                {
+                    using var old = JsonDocument.Parse(File.ReadAllText(PassFile));
+                    if (old.RootElement.TryGetProperty("until", out var u) && u.GetInt64() > now + 7 * 24 * 3600
+                        && old.RootElement.TryGetProperty("name", out var n) && n.GetString() == Environment.UserName) return;
+                }
+                catch (Exception ex) { Log("the peek pass couldn't be read, so a new one is made: " + ex.Message); }
             var key = Platform.MyPublicKey(); if (key == null) return;
             var hex = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(key), 0, 6);
             var pid = hex[..4] + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4);
@@ -316,7 +319,8 @@ internal static class AccountRings
         // puts its notifications.
         var area = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
         card.Load += (s, e) => card.Location = new Point(area.Right - card.Width - 12, area.Bottom - card.Height - 12);
-        card.FormClosed += (s, e) => { if (_card == card) _card = null; };
+        // Closed by its own close button, the card counts as "Not now" too, so the next tick doesn't bring it back.
+        card.FormClosed += (s, e) => { if (_card == card) { _card = null; _notNow = _shownFor; } };
 
         _card = card;
         card.Show();

@@ -147,6 +147,9 @@ namespace SpookyDispatch
             // Standalone dialogs are forced to the front so they don't open behind other windows.
             if (owner == null) f.Shown += (s, e) => Program.ForceFront(f, false);
             f.Shown += (s, e) => f.ActiveControl = (Control)f.AcceptButton;
+            // A form doesn't dispose the fonts it is given: the four made here go with it.
+            var given = new[] { f.Font, head.Font, body, bodyBold };
+            f.Disposed += (s, e) => { foreach (var g in given) g.Dispose(); };
             Theme.Apply(f);
             // This is set after Theme.Apply, so the bar colour and per-paragraph colours are what
             // is shown.

@@ -17,9 +17,9 @@ internal static class PinDialog
     private static T OnSta<T>(Func<T> f)
     {
         T r = default;
-        // Any exception thrown by f is dropped here, so the caller gets default(T), which is null
+        // Any exception thrown by f is shown here, and the caller gets default(T), which is null
         // for a string.
-        var t = new Thread(() => { try { r = f(); } catch { } });
+        var t = new Thread(() => { try { r = f(); } catch (Exception ex) { Msg.Show("Something went wrong with your SPookY PIN:\n\n" + ex.Message, "SPookY"); } });
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
         // Join blocks the caller until the dialog closes. It also makes the write to r visible

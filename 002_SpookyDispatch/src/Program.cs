@@ -2150,8 +2150,8 @@ static class Program
         _openGate = new Mutex(false, @"Local\GarroliaOpen-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path.ToLowerInvariant()))).Substring(0, 24));
         // A mutex abandoned by a run that died counts as taken. The name uses the first 24 hex
         // digits of the SHA-256 of the lower-cased full path, so a file maps to one gate whatever
-        // case it was opened with.
-        try { _openGate.WaitOne(TimeSpan.FromSeconds(90)); }
+        // case it was opened with. Still held after 90 seconds, the file is left to the open that holds it.
+        try { if (!_openGate.WaitOne(TimeSpan.FromSeconds(90))) return Fail("this file is already open. Close it there first, then open it again."); }
         catch (AbandonedMutexException) { }
 
         // An Outbox file is only described here, never decrypted.
@@ -2292,6 +2292,7 @@ static class Program
         // Every early return clears the plaintext before failing.
         if (!resp.StartsWith("OK")) { Array.Clear(body); return Fail("could not mount the RAM drive: " + resp); }
         string file = Path.Combine(driveLetter + @"\", name);
+        bool keep = false;
         try
         {
             // ~tmp also marks the drive as ours for IsOurLeftoverMark and holds the note.
@@ -2329,17 +2330,19 @@ static class Program
                     if (inner != null) { var w = PutInnerName(inner, edited); Array.Clear(edited); edited = w; }
                     var sealed3 = SealFor(edited, node, _pinOpened);
                     Array.Clear(edited);
-                    File.WriteAllBytes(path, sealed3);
+                    // Written to ".new" and then moved over the box, so the box is never half written.
+                    File.WriteAllBytes(path + ".new", sealed3);
+                    File.Move(path + ".new", path, true);
                 }
-                catch (Exception ex) { Box("Could not re-seal your changes (is the app still open?):\n\n" + ex.Message); }
+                catch (Exception ex) { keep = true; Box("Could not re-seal your changes (is the app still open?):\n\n" + ex.Message + "\n\nThey stay on " + driveLetter + " until SPookY saves them back when it next starts."); }
             }
         }
         finally
         {
-            // Always runs, even after a failed reseal: the drive is unmounted and its letter
-            // freed.
+            // Always runs: the drive is unmounted, unless a failed reseal keeps it with its note for
+            // SweepLeftoverDrives, and its letter is freed.
             SetThreadExecutionState(ES_CONTINUOUS);
-            SendToService($"UNMOUNT {driveLetter[0]}");
+            if (!keep) SendToService($"UNMOUNT {driveLetter[0]}");
             ReleaseDrive(held);
         }
         return 0;
@@ -2435,6 +2438,7 @@ static class Program
             return Fail(resp == null ? "the Garrolia Volume Service is not reachable. Is it installed and running?" : "could not mount the RAM drive: " + resp);
         }
         string drive = driveLetter + @"\";
+        bool keep = false;
         try
         {
             // Nothing goes outside the drive, whatever the archive's stored name says
@@ -2504,12 +2508,13 @@ static class Program
                 File.WriteAllBytes(boxPath + ".new", sealed2);
                 File.Move(boxPath + ".new", boxPath, overwrite: true);
             }
-            catch (Exception ex) { Box("Could not save your changes back into the SPookY file (is a program still using them?):\n\n" + ex.Message); }
+            catch (Exception ex) { keep = true; Box("Could not save your changes back into the SPookY file (is a program still using them?):\n\n" + ex.Message + "\n\nThey stay on " + driveLetter + " until SPookY saves them back when it next starts."); }
         }
         finally
         {
             SetThreadExecutionState(ES_CONTINUOUS);
-            SendToService($"UNMOUNT {driveLetter[0]}");
+            // A failed save keeps the drive with its note, for SweepLeftoverDrives.
+            if (!keep) SendToService($"UNMOUNT {driveLetter[0]}");
             ReleaseDrive(held);
         }
         return 0;
@@ -2924,6 +2929,8 @@ static class Program
             {
                 if (IsOurLeftoverMark(root))
                 {
+                    // Rescued first, as the sweep does; a drive kept for its PIN stays mounted.
+                    if (ReferenceEquals(RescueFromNote(root), KeepDrive)) { ours.ReleaseMutex(); ours.Dispose(); continue; }
                     SendToService($"UNMOUNT {c}");
                     for (int i = 0; i < 20 && Directory.Exists(root); i++) Thread.Sleep(250);
                 }

@@ -322,13 +322,14 @@ namespace SpookyDispatch
             var r = m.Renderer;
 
             // Force big fonts and custom colors on all children recursively
+            var big = new Font("Segoe UI", 11f, FontStyle.Bold);
             void apply(System.Windows.Forms.ToolStripItemCollection items)
             {
                 foreach (ToolStripItem it in items)
                 {
                     it.ForeColor = Text;
-                    // A new font is made for every item on each pass, including every Opening.
-                    it.Font = new Font("Segoe UI", 11f, FontStyle.Bold);
+                    // One font for the menu, shared by every item on each pass, including every Opening.
+                    it.Font = big;
 
                     if (it is ToolStripMenuItem tmi && tmi.HasDropDownItems)
                     {

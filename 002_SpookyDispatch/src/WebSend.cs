@@ -209,10 +209,11 @@ internal static class WebSend
                 if (DateTime.UtcNow - _picks[id].Made > TimeSpan.FromHours(2)) ForgetPick(id);
             foreach (var p in paths)
             {
-                // The same thing picked twice is listed once.
+                // The same thing picked twice is listed once. Only the send list counts: a pick
+                // made for locking isn't in it.
                 bool already = false;
-                foreach (var (e, _) in _picks.Values)
-                    if (string.Equals(Path.GetFullPath(e.Path).TrimEnd('\\'), Path.GetFullPath(p).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) { already = true; break; }
+                foreach (var (pid, _) in _pickList)
+                    if (string.Equals(Path.GetFullPath(_picks[pid].Entry.Path).TrimEnd('\\'), Path.GetFullPath(p).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) { already = true; break; }
                 // A duplicate is skipped only when sending. A lock pick always gets a fresh entry
                 // and id.
                 if (already && !forLock) continue;
