@@ -46,9 +46,10 @@ partial class Program
             if (!a.Ok || a.Email == "") { Console.WriteLine("  Not confirmed. Disconnecting; nothing was sent or saved."); return false; }
             Rolodex.Load();   // re-read first: merge, never overwrite what's just there
             // A blank name falls back to the email.
-            Rolodex.Add(a.Name == "" ? a.Email : a.Name, a.Email, key);
+            var filed = a.Name == "" ? a.Email : a.Name;
+            Rolodex.Add(filed, a.Email, key);
             Rolodex.Save();
-            Console.WriteLine(strict ? $"  Added to {a.Name}'s devices: {DeviceKey.IdOf(key)}." : $"  Saved to your Rolodex: {a.Name} <{a.Email}>, device {DeviceKey.IdOf(key)}.");
+            Console.WriteLine(strict ? $"  Added to {filed}'s devices: {DeviceKey.IdOf(key)}." : $"  Saved to your Rolodex: {filed} <{a.Email}>, device {DeviceKey.IdOf(key)}.");
             return true;
         }
         if (!strict) Console.WriteLine("  Device " + DeviceKey.IdOf(key) + " is NOT in your Rolodex yet.");
@@ -85,7 +86,10 @@ partial class Program
         while (presetEmail == "")
         {
             Console.Write("  Their email: ");
-            email = (Console.ReadLine() ?? "").Trim();
+            // The end of the input answers nothing, so nothing is confirmed.
+            var typed = Console.ReadLine();
+            if (typed == null) { Console.WriteLine("  Not confirmed. Disconnecting; nothing was sent or saved."); return false; }
+            email = typed.Trim();
             if (!IsEmail(email)) { Console.WriteLine("  That doesn't look like an email address."); continue; }
             Console.Write("  Type the email again to confirm: ");
             var again = (Console.ReadLine() ?? "").Trim();

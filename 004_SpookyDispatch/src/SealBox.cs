@@ -137,7 +137,7 @@ internal static class SealBox
         // Bytes 6 and 7 are skipped, so the self-tag flag is not checked here.
         if (box.Length < 8 || Encoding.ASCII.GetString(box, 0, 6) != "SPKBOX")
             throw new Exception("not a SPookY sealed box");
-        var priv = LoadPriv(nodeKey);
+        using var priv = LoadPriv(nodeKey);
         int off = 8;
         // This is the 65-byte uncompressed sender point, with X at 1 and Y at 33.
         var sender = Slice(box, off, 65); off += 65;
@@ -145,11 +145,12 @@ internal static class SealBox
         int slen = (box[off] << 8) | box[off + 1]; off += 2;
         var wrapped = Slice(box, off, slen); off += slen;
         var c = Slice(box, off, box.Length - off);
-        var senderPub = ECDiffieHellman.Create(new ECParameters
+        using var senderKey = ECDiffieHellman.Create(new ECParameters
         {
             Curve = ECCurve.NamedCurves.nistP256,
             Q = new ECPoint { X = Slice(sender, 1, 32), Y = Slice(sender, 33, 32) },
-        }).PublicKey;
+        });
+        var senderPub = senderKey.PublicKey;
         // The secret is taken raw, so HKDF is the only derivation step and matches the sealing
         // side.
         var shared = priv.DeriveRawSecretAgreement(senderPub);
@@ -163,7 +164,8 @@ internal static class SealBox
         var catra = new byte[wct.Length];
         using (var g = new AesGcm(wkey, 16))
             g.Decrypt(wn, wct, wt, catra);
-        return Unseal(c, catra);
+        // A body sealed in pieces ("SPKSEG", the streamable form) opens piece by piece.
+        return c.Length >= 20 && Encoding.ASCII.GetString(c, 0, 6) == "SPKSEG" ? SpookyDispatch.SpookyOpener.Unsegment(c, catra) : Unseal(c, catra);
     }
 
     static byte[] Segmented(byte[] data, byte[] ck, int segSize)
@@ -198,11 +200,11 @@ internal static class SealBox
 
     static byte[] SealToSelf(byte[] data, string nodeKey, bool pieces)
     {
-        var priv = LoadPriv(nodeKey);
+        using var priv = LoadPriv(nodeKey);
         var ck = RandomNumberGenerator.GetBytes(32);
         var ct = pieces ? Segmented(data, ck, 256 * 1024) : Seal(data, ck);
         // A new ephemeral key is made for every box, so wrap keys are not reused across boxes.
-        var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var shared = eph.DeriveRawSecretAgreement(priv.PublicKey);
         var wkey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, null, WRAP_INFO);
         var wn = RandomNumberGenerator.GetBytes(12);

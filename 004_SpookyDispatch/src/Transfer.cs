@@ -113,7 +113,8 @@ static class Transfer
             int n;
             while ((n = fs.Read(buf, 0, buf.Length)) > 0)
             {
-                while (Rtc.rtcGetBufferedAmount(dc) > MaxBuffered) Thread.Sleep(2);
+                while (Rtc.rtcGetBufferedAmount(dc) > MaxBuffered && !Cb.Lost) Thread.Sleep(2);
+                if (Cb.Lost) { Result = "  The connection to the other device was lost part way through. Your copy was kept."; Console.WriteLine(); Console.WriteLine(Result); return; }
                 int r = Rtc.rtcSendMessage(dc, buf, n);
                 if (r < 0) { Console.WriteLine($"\nSend failed, error {r}"); return; }
                 sent += n;
@@ -666,7 +667,7 @@ static class Transfer
         SweepScraps(inbox);
         // A dot-named scrap in the inbox itself, so the finished file is just renamed into place.
         _pieceTemp = Path.Combine(inbox, "." + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant() + ".part");
-        _hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        _hash?.Dispose(); _hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         _got = 0; _lastShown = 0; _sw.Restart();
         Console.WriteLine(); Console.WriteLine($"Incoming: {_pieceName} ({Size(_expected)}, {_pieceN} of {_pieceOf})");
     }

@@ -31,8 +31,8 @@ internal static class Gui
             // The empty slots keep the same argument positions that Ask uses.
             foreach (var a in new[] { "confirm", "show", Role, Code, PeerId, "", "" })
                 psi.ArgumentList.Add(a);
-            // This is not waited on, so the pop-up stays up while pairing continues.
-            Process.Start(psi);
+            // This is not waited on, so the pop-up stays up while pairing continues; only the handle is let go.
+            Process.Start(psi)?.Dispose();
         }
         catch { }
     }

@@ -50,13 +50,18 @@ public class TransferTests : IClassFixture<StubServer>
         Assert.Equal(HttpStatusCode.Conflict, new HttpClient().GetAsync(_s.Url + "/api/link/ticket/" + ticket).Result.StatusCode);
 
         // Next time each knows the other: no question asked.
-        var box2 = Locked(a, "two.txt", "again");
+        var box2 = Locked(a, "two.mp3", "again");
         using var send2 = new Term(a, _s.Url, "send", box2, "bob@example.com");
         using var recv2 = new Term(b, _s.Url, "receive", send2.Expect(@"LINK ID:\s+([0-9a-f]{32})"));
         Assert.Equal(0, recv2.Exit());
         Assert.Equal(0, send2.Exit());
         Assert.Contains("Verified automatically", send2.Output);
         Assert.Equal(2, Directory.GetFiles(Inbox(b)).Length);
+
+        // A song arrives in the streamable form, which opens to its own bytes.
+        Link.Be(b);
+        var song = File.ReadAllBytes(Assert.Single(Directory.GetFiles(Inbox(b), "two*")));
+        Assert.Equal("again", System.Text.Encoding.UTF8.GetString(SealBox.Open(SealBox.StripSelfTag(song, DeviceKey.FindNodeKey()!), DeviceKey.FindNodeKey()!)));
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public static class SpookyOpener
         // not checked.
         if (box.Length < 8 || box[0] != 0x53 || box[1] != 0x50 || box[2] != 0x4B || box[3] != 0x42 || box[4] != 0x4F || box[5] != 0x58)
             throw new Exception("not a SPookY sealed box");
-        var priv = LoadPriv(nodeKey);
+        using var priv = LoadPriv(nodeKey);
         int off = 8;
         // Box layout: 8-byte header, 65-byte sender point, 2-byte big-endian wrap length, the
         // wrap, then the body to the end.
@@ -114,7 +114,7 @@ public static class SpookyOpener
         // The sender's public key comes in as a 65-byte uncompressed point.
         var ecX = Slice(pub, 1, 32);
         var ecY = Slice(pub, 33, 32);
-        var remote = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = ecX, Y = ecY } });
+        using var remote = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = ecX, Y = ecY } });
         // The sender agreed its ephemeral private half with this node's public half; this side
         // agrees the other two halves and reaches the same secret, so both derive the same wk.
         byte[] shared = priv.DeriveRawSecretAgreement(remote.PublicKey);
@@ -131,7 +131,7 @@ public static class SpookyOpener
 
         // A big envelope is stored as chunks, each sealed on its own with the same
         // content key.
-        bool segmented = body.Length > 20 && body[0] == 0x53 && body[1] == 0x50 && body[2] == 0x4B && body[3] == 0x53 && body[4] == 0x45 && body[5] == 0x47;
+        bool segmented = body.Length >= 20 && body[0] == 0x53 && body[1] == 0x50 && body[2] == 0x4B && body[3] == 0x53 && body[4] == 0x45 && body[5] == 0x47;
         // The body's first six bytes decide the form; any other body goes to Unseal as a single
         // box.
         return segmented ? Unsegment(body, content) : Unseal(body, content);
@@ -144,7 +144,7 @@ public static class SpookyOpener
     {
         if (box.Length < 8 || box[0] != 0x53 || box[1] != 0x50 || box[2] != 0x4B || box[3] != 0x42 || box[4] != 0x4F || box[5] != 0x58)
             throw new Exception("not a SPookY sealed box");
-        var priv = LoadPriv(nodeKey);
+        using var priv = LoadPriv(nodeKey);
         int off = 8;
         byte[] pub = Slice(box, off, 65); off += 65;
         int wlen = (box[off] << 8) | box[off + 1]; off += 2;
@@ -153,7 +153,7 @@ public static class SpookyOpener
         bodyAt = off;
         var ecX = Slice(pub, 1, 32);
         var ecY = Slice(pub, 33, 32);
-        var remote = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = ecX, Y = ecY } });
+        using var remote = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = ecX, Y = ecY } });
         byte[] shared = priv.DeriveRawSecretAgreement(remote.PublicKey);
         byte[] wk = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, null, WRAP_INFO);
 
@@ -179,7 +179,7 @@ public static class SpookyOpener
 
     // A chunked envelope: each chunk is a small sealed box on its own, and together
     // they carry the whole, which must fit in one array.
-    private static byte[] Unsegment(byte[] c, byte[] ck)
+    internal static byte[] Unsegment(byte[] c, byte[] ck)
     {
         // The total is the 8-byte big-endian value at 12; the 4 bytes before it hold the chunk
         // size Segmented wrote and are not read. Chunks begin at 20.
@@ -272,7 +272,8 @@ public static class SpookyOpener
     {
         // The recipient is the key made from nodeKey itself; SealToKey uses only its public half,
         // and Open with the same nodeKey opens the result.
-        return SealToKey(data, LoadPriv(nodeKey), pieces);
+        using var priv = LoadPriv(nodeKey);
+        return SealToKey(data, priv, pieces);
     }
 
     // The public half of this device's key, SubjectPublicKeyInfo ASN.1.
@@ -286,7 +287,7 @@ public static class SpookyOpener
     // Sealed to another device's public half: one point multiply each way.
     public static byte[] SealToPublic(byte[] data, byte[] publicKey, bool pieces)
     {
-        var me = ECDiffieHellman.Create();
+        using var me = ECDiffieHellman.Create();
         // The imported key must be on P-256, the curve of the ephemeral key it is agreed with.
         me.ImportSubjectPublicKeyInfo(publicKey, out _);
         return SealToKey(data, me, pieces);
@@ -300,10 +301,9 @@ public static class SpookyOpener
         // through the wrap.
         byte[] ck = RandomNumberGenerator.GetBytes(32);
         byte[] plain = pieces ? Segmented(data, ck, 256 * 1024) : Seal(data, ck);
-        ECDiffieHellman eph; // an ephemeral key for this sealing
-        // A fresh ephemeral pair per box gives a fresh wrap key; the box carries its public point,
-        // so the recipient's private half reaches the same shared secret.
-        eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        // An ephemeral key for this sealing. A fresh ephemeral pair per box gives a fresh wrap key;
+        // the box carries its public point, so the recipient's private half reaches the same shared secret.
+        using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         byte[] shared = eph.DeriveRawSecretAgreement(me.PublicKey);
         byte[] wk = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, null, WRAP_INFO);
         byte[] wn = RandomNumberGenerator.GetBytes(12);
