@@ -660,13 +660,13 @@ namespace SpookyPlayer
 
             // AutoReset: each Set from another process wakes the loop once.
             EventWaitHandle show = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\KolinahrVideoShow-" + key);
+            bool closed = false;
             Thread wake = new Thread(delegate ()
             {
                 try
                 {
-                    // Disposing the event on close makes WaitOne throw; the catch then ends this
-                    // thread.
-                    while (show.WaitOne())
+                    // Closing the window sets closed and then the event, which ends this thread.
+                    while (show.WaitOne() && !closed)
                         vw.BeginInvoke(new Action(delegate
                         {
                             if (vw.WindowState == FormWindowState.Minimized) vw.WindowState = FormWindowState.Normal;
@@ -680,7 +680,8 @@ namespace SpookyPlayer
             wake.Start();
             vw.FormClosed += delegate
             {
-                try { show.Dispose(); } catch { }
+                closed = true;
+                try { show.Set(); show.Dispose(); } catch { }
                 try { mine.ReleaseMutex(); } catch { }
                 mine.Dispose();
             };
@@ -804,9 +805,10 @@ namespace SpookyPlayer
                 ofd.Multiselect = true;
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
                 int added = 0, rejected = 0;
+                string? cantPlay = null;
                 foreach (string f in ofd.FileNames)
                 {
-                    if (IsVideoFile(f)) { try { OpenVideo(f); } catch { } continue; }
+                    if (IsVideoFile(f)) { try { OpenVideo(f); } catch (Exception ex) { cantPlay = "  Can't play this video: " + ex.Message; } continue; }
                     if (!IsSong(f)) { rejected++; continue; }   // not a SPookY song
                     if (_playlist.FindIndex(delegate (PlaylistItem p) { return string.Equals(p.Path, f, StringComparison.OrdinalIgnoreCase); }) < 0)
                     {
@@ -814,7 +816,7 @@ namespace SpookyPlayer
                         added++;
                     }
                 }
-                _status.Text = "Added " + added + " track(s)" + (rejected > 0 ? "  (" + rejected + " not SPookY songs, skipped)" : "") + ".";
+                _status.Text = "Added " + added + " track(s)" + (rejected > 0 ? "  (" + rejected + " not SPookY songs, skipped)" : "") + "." + cantPlay;
             }
         }
 
