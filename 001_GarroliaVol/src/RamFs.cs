@@ -23,7 +23,7 @@ public sealed class RamFs : IDokanOperations
         /// </summary>
         public byte[] Data = Array.Empty<byte>();
         public long Length;
-        public readonly Dictionary<string, (byte[] D, long L)> Streams = new(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, (byte[] Data, long Length)> Streams = new(StringComparer.OrdinalIgnoreCase);
         public FileAttributes Attr;
         public DateTime Created, Accessed, Written;
     }
@@ -34,7 +34,7 @@ public sealed class RamFs : IDokanOperations
     /// path that changes a length.
     /// </summary>
     private long _used;
-    private readonly object _g = new();
+    private readonly object _lock = new();
     private readonly Node _root = new() { Dir = true, Name = "", Attr = FileAttributes.Directory, Created = DateTime.Now, Accessed = DateTime.Now, Written = DateTime.Now };
 
     public RamFs(long capacityBytes, string label) { _capacity = capacityBytes; _label = label; }
@@ -122,13 +122,13 @@ public sealed class RamFs : IDokanOperations
         return s;
     }
     /// <summary>Overwrites and frees the whole tree (forced ejection).</summary>
-    public void WipeAll() { lock (_g) { Wipe(_root); _used = 0; } }
+    public void WipeAll() { lock (_lock) { Wipe(_root); _used = 0; } }
 
     // ---------- Dokan callbacks ----------
     public NtStatus CreateFile(string fileName, FileAccess access, FileShare share,
         FileMode mode, FileOptions options, FileAttributes attributes, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var node = Find(path);
@@ -233,7 +233,7 @@ public sealed class RamFs : IDokanOperations
         // Removal happens only here, at cleanup with delete pending. DeleteFile and
         // DeleteDirectory only validate.
         if (!info.DeletePending) return;
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
@@ -259,13 +259,13 @@ public sealed class RamFs : IDokanOperations
     public NtStatus ReadFile(string fileName, byte[] buffer, out int bytesRead, long offset, IDokanFileInfo info)
     {
         bytesRead = 0;
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
             if (n == null || n.Dir) return NtStatus.ObjectNameNotFound;
             byte[] d; long len;
-            if (stream != null) { if (!n.Streams.TryGetValue(stream, out var s)) return NtStatus.ObjectNameNotFound; d = s.D; len = s.L; }
+            if (stream != null) { if (!n.Streams.TryGetValue(stream, out var s)) return NtStatus.ObjectNameNotFound; d = s.Data; len = s.Length; }
             else { d = n.Data; len = n.Length; }
             // A read at or past the end succeeds with zero bytes.
             if (offset >= len) return NtStatus.Success;
@@ -279,7 +279,7 @@ public sealed class RamFs : IDokanOperations
     public NtStatus WriteFile(string fileName, byte[] buffer, out int bytesWritten, long offset, IDokanFileInfo info)
     {
         bytesWritten = 0;
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
@@ -287,7 +287,7 @@ public sealed class RamFs : IDokanOperations
             if (stream != null)
             {
                 if (!n.Streams.TryGetValue(stream, out var s)) return NtStatus.ObjectNameNotFound;
-                var d = s.D; long len = s.L;
+                var d = s.Data; long len = s.Length;
                 if (info.WriteToEndOfFile) offset = len;
                 var need = offset + buffer.Length;
                 if (!Reserve(ref d, len, need)) return NtStatus.DiskFull;
@@ -321,15 +321,15 @@ public sealed class RamFs : IDokanOperations
     public NtStatus SetEndOfFile(string fileName, long length, IDokanFileInfo info) => SetLen(fileName, length);
     public NtStatus SetAllocationSize(string fileName, long length, IDokanFileInfo info)
     {
-        lock (_g) { var (p, s) = Split(fileName); var n = Find(p); if (n == null || n.Dir) return NtStatus.ObjectNameNotFound;
+        lock (_lock) { var (p, s) = Split(fileName); var n = Find(p); if (n == null || n.Dir) return NtStatus.ObjectNameNotFound;
                     // Growing the allocation is ignored; only a request below the current length
-                    // cuts the main data. SetLen takes _g again, which a Monitor allows on the
+                    // cuts the main data. SetLen takes _lock again, which a Monitor allows on the
                     // same thread.
                     if (s == null && length < n.Length) return SetLen(fileName, length); return NtStatus.Success; }
     }
     private NtStatus SetLen(string fileName, long length)
     {
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
@@ -337,11 +337,11 @@ public sealed class RamFs : IDokanOperations
             if (stream != null)
             {
                 if (!n.Streams.TryGetValue(stream, out var s)) return NtStatus.ObjectNameNotFound;
-                var d = s.D;
-                if (length > s.L) { if (!Reserve(ref d, s.L, length)) return NtStatus.DiskFull; }
-                else Array.Clear(d, (int)length, (int)(s.L - length));
+                var d = s.Data;
+                if (length > s.Length) { if (!Reserve(ref d, s.Length, length)) return NtStatus.DiskFull; }
+                else Array.Clear(d, (int)length, (int)(s.Length - length));
                 // The delta is signed and is negative when shrinking.
-                _used += length - s.L;
+                _used += length - s.Length;
                 n.Streams[stream] = (d, length);
                 return NtStatus.Success;
             }
@@ -354,14 +354,14 @@ public sealed class RamFs : IDokanOperations
     }
     public NtStatus GetFileInformation(string fileName, out FileInformation fileInfo, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
             if (n == null) { fileInfo = default; return NtStatus.ObjectNameNotFound; }
             fileInfo = Info(n);
             // For an existing named stream, report that stream's length instead of the file's.
-            if (stream != null && n.Streams.TryGetValue(stream, out var s)) fileInfo.Length = s.L;
+            if (stream != null && n.Streams.TryGetValue(stream, out var s)) fileInfo.Length = s.Length;
             return NtStatus.Success;
         }
     }
@@ -370,7 +370,7 @@ public sealed class RamFs : IDokanOperations
     public NtStatus FindFilesWithPattern(string fileName, string searchPattern, out IList<FileInformation> files, IDokanFileInfo info)
     {
         files = new List<FileInformation>();
-        lock (_g)
+        lock (_lock)
         {
             var n = Find(Split(fileName).path);
             if (n == null) return NtStatus.ObjectPathNotFound;
@@ -386,14 +386,14 @@ public sealed class RamFs : IDokanOperations
     }
     public NtStatus SetFileAttributes(string fileName, FileAttributes attributes, IDokanFileInfo info)
     {
-        lock (_g) { var (p, _) = Split(fileName); var n = Find(p); if (n == null) return NtStatus.ObjectNameNotFound;
+        lock (_lock) { var (p, _) = Split(fileName); var n = Find(p); if (n == null) return NtStatus.ObjectNameNotFound;
                     // Zero means leave unchanged. Directories always keep the Directory bit.
                     if (attributes != 0) n.Attr = n.Dir ? attributes | FileAttributes.Directory : attributes;
                     return NtStatus.Success; }
     }
     public NtStatus SetFileTime(string fileName, DateTime? creationTime, DateTime? lastAccessTime, DateTime? lastWriteTime, IDokanFileInfo info)
     {
-        lock (_g) { var (p, _) = Split(fileName); var n = Find(p); if (n == null) return NtStatus.ObjectNameNotFound;
+        lock (_lock) { var (p, _) = Split(fileName); var n = Find(p); if (n == null) return NtStatus.ObjectNameNotFound;
                     if (creationTime.HasValue) n.Created = creationTime.Value;
                     if (lastAccessTime.HasValue) n.Accessed = lastAccessTime.Value;
                     if (lastWriteTime.HasValue) n.Written = lastWriteTime.Value;
@@ -401,7 +401,7 @@ public sealed class RamFs : IDokanOperations
     }
     public NtStatus DeleteFile(string fileName, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
             var (path, stream) = Split(fileName);
             var n = Find(path);
@@ -414,7 +414,7 @@ public sealed class RamFs : IDokanOperations
     }
     public NtStatus DeleteDirectory(string fileName, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
             var n = Find(Split(fileName).path);
             if (n == null) return NtStatus.ObjectPathNotFound;
@@ -425,48 +425,48 @@ public sealed class RamFs : IDokanOperations
     }
     public NtStatus MoveFile(string oldName, string newName, bool replace, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
-            var (op, os_) = Split(oldName);
-            var (np, ns) = Split(newName);
-            var node = Find(op);
+            var (oldPath, oldStream) = Split(oldName);
+            var (newPath, newStream) = Split(newName);
+            var node = Find(oldPath);
             if (node == null) return NtStatus.ObjectNameNotFound;
-            if (os_ != null || ns != null)          // rename a named stream, same file only
+            if (oldStream != null || newStream != null)          // rename a named stream, same file only
             {
                 // Streams can be renamed only to another stream name on the same file.
-                if (os_ == null || ns == null || !string.Equals(op, np, StringComparison.OrdinalIgnoreCase)) return NtStatus.NotImplemented;
-                if (!node.Streams.TryGetValue(os_, out var s)) return NtStatus.ObjectNameNotFound;
-                if (node.Streams.ContainsKey(ns) && !replace) return NtStatus.ObjectNameCollision;
+                if (oldStream == null || newStream == null || !string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase)) return NtStatus.NotImplemented;
+                if (!node.Streams.TryGetValue(oldStream, out var s)) return NtStatus.ObjectNameNotFound;
+                if (node.Streams.ContainsKey(newStream) && !replace) return NtStatus.ObjectNameCollision;
                 // A replaced target stream is scrubbed and uncounted before its entry is
                 // overwritten; a case-only rename keeps its own bytes.
-                if (node.Streams.ContainsKey(ns) && !string.Equals(os_, ns, StringComparison.OrdinalIgnoreCase)) Shrink(node, ns);
+                if (node.Streams.ContainsKey(newStream) && !string.Equals(oldStream, newStream, StringComparison.OrdinalIgnoreCase)) Shrink(node, newStream);
                 // The bytes move with the entry, so _used is unchanged.
-                node.Streams.Remove(os_); node.Streams[ns] = s;
+                node.Streams.Remove(oldStream); node.Streams[newStream] = s;
                 return NtStatus.Success;
             }
-            var np2 = ParentOf(np, out var leaf);
-            if (np2 == null || !np2.Dir) return NtStatus.ObjectPathNotFound;
+            var newParent = ParentOf(newPath, out var leaf);
+            if (newParent == null || !newParent.Dir) return NtStatus.ObjectPathNotFound;
             // Walk from the destination parent up to the root. Moving a directory into itself or
             // one of its descendants would detach the subtree into a cycle.
-            for (var a = np2; a != null; a = a.Parent) if (ReferenceEquals(a, node)) return NtStatus.InvalidParameter;
+            for (var a = newParent; a != null; a = a.Parent) if (ReferenceEquals(a, node)) return NtStatus.InvalidParameter;
             // Renaming a node onto its own entry, e.g. a case-only change, is not treated as a
             // collision.
-            if (np2.Kids.TryGetValue(leaf, out var ex) && !ReferenceEquals(ex, node))
+            if (newParent.Kids.TryGetValue(leaf, out var ex) && !ReferenceEquals(ex, node))
             {
                 if (!replace) return NtStatus.ObjectNameCollision;
                 if (ex.Dir) return NtStatus.AccessDenied;
                 // SizeOf must run before Wipe, because Wipe zeroes lengths and empties Kids.
                 // Reversed, the replaced file's bytes would stay counted in _used.
                 _used -= SizeOf(ex); Wipe(ex);
-                np2.Kids.Remove(leaf);
+                newParent.Kids.Remove(leaf);
             }
             // Remove the old key before inserting the new one. For a case-only rename such as "a"
             // to "A", the dictionary ignores case, so inserting first and then removing would
             // delete the entry just added.
             node.Parent!.Kids.Remove(node.Name);
-            node.Name = leaf; node.Parent = np2;
-            np2.Kids[leaf] = node;
-            np2.Written = DateTime.Now;
+            node.Name = leaf; node.Parent = newParent;
+            newParent.Kids[leaf] = node;
+            newParent.Written = DateTime.Now;
             return NtStatus.Success;
         }
     }
@@ -475,7 +475,7 @@ public sealed class RamFs : IDokanOperations
     public NtStatus GetDiskFreeSpace(out long freeBytesAvailable, out long totalNumberOfBytes,
         out long totalNumberOfFreeBytes, IDokanFileInfo info)
     {
-        lock (_g)
+        lock (_lock)
         {
             totalNumberOfBytes = _capacity;
             // Clamped so a negative remainder is never reported.
