@@ -50,18 +50,17 @@ internal static class SealBox
         // bias of the modulo small.
         p = p % (n - 1) + 1;
         var raw = p.ToByteArray(isUnsigned: true, isBigEndian: true);
-        // Despite its name this holds the 32-byte scalar. The right-aligned copy restores the
-        // leading zero bytes of a small value.
-        var key48 = new byte[32];
-        Array.Copy(raw, 0, key48, 32 - raw.Length, raw.Length);
-        // SEC1 ECPrivateKey DER: SEQ { INT 1, OCTETSTRING key48, [0] OID p256 }.
+        // The 32-byte scalar. The right-aligned copy restores the leading zero bytes of a small value.
+        var key32 = new byte[32];
+        Array.Copy(raw, 0, key32, 32 - raw.Length, raw.Length);
+        // SEC1 ECPrivateKey DER: SEQ { INT 1, OCTETSTRING key32, [0] OID p256 }.
         var sec1 = new byte[51];
         int s = 0;
         // 0x31 is 49 content bytes: version INT (3), OCTET STRING header (2), 32 key bytes and the
         // 12-byte curve tag. That makes 51 bytes in all.
         sec1[s++] = 0x30; sec1[s++] = 0x31; sec1[s++] = 0x02; sec1[s++] = 0x01; sec1[s++] = 0x01;
         sec1[s++] = 0x04; sec1[s++] = 0x20;
-        Array.Copy(key48, 0, sec1, s, 32); s += 32;
+        Array.Copy(key32, 0, sec1, s, 32); s += 32;
         var oid = new byte[] { 0xa0, 0x0a, 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07 };
         Array.Copy(oid, 0, sec1, s, oid.Length);
         var e = ECDiffieHellman.Create();

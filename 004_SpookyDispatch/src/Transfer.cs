@@ -429,7 +429,7 @@ static class Transfer
                     using var r = new PieceLock.Reader(path, key, checkTag: true);
                     using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     byte[] first = r.Next();
-                    string kind = PieceLock.KindOf(first).Item1;   // a named document starts with its name: only what follows is hashed
+                    string kind = PieceLock.KindOf(first).Kind;   // a named document starts with its name: only what follows is hashed
                     // A "doc" starts with 9 bytes plus a 2-byte big-endian name length. Skipping
                     // them leaves the hash over the file's own bytes, the same value EndPieceFile
                     // logs. Example: a 5-byte name skips 14 bytes.

@@ -5,7 +5,7 @@ using static Rtc;
 
 /*
  * SPookY Link: the safety-code box, the confirmation prompt and a few small
- * helpers, split out from ElsaLor.cs so each piece of work reads on its own.
+ * helpers, split out from Program.cs so each piece of work reads on its own.
  */
 partial class Program
 {
