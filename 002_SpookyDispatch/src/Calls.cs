@@ -35,7 +35,7 @@ namespace SpookyDispatch {
             // What SPookY can reach on that email, from this computer's own
             // rolodex. Devices passed in are only opened if SPookY knows them.
             var reachable = new List<string>();
-            foreach (var dev in Rolodex.DevicesOf(email)) reachable.Add(dev.Item1);
+            foreach (var dev in Rolodex.DevicesOf(email)) reachable.Add(dev.Id);
             var targets = new List<string>();
             if (doc.RootElement.TryGetProperty("devices", out var devs)
                 && devs.ValueKind == JsonValueKind.Array) {
@@ -85,7 +85,7 @@ namespace SpookyDispatch {
                 return Bad("That doesn't look like an email address.");
             }
             var reachable = new List<string>();
-            foreach (var dev in Rolodex.DevicesOf(email)) reachable.Add(dev.Item1);
+            foreach (var dev in Rolodex.DevicesOf(email)) reachable.Add(dev.Id);
             var targets = new List<string>();
             if (doc.RootElement.TryGetProperty("devices", out var devs)
                 && devs.ValueKind == JsonValueKind.Array) {

@@ -193,7 +193,7 @@ static class Program
     {
         if (!BoxBodyIsSegmented(boxPath)) return false;
         var n = FindNodeKey();
-        return n == null || PieceLock.KindOf(PieceLock.FirstPiece(boxPath, n)).Item1 == "media";
+        return n == null || PieceLock.KindOf(PieceLock.FirstPiece(boxPath, n)).Kind == "media";
     }
 
     static bool BoxBodyIsSegmented(string boxPath)
@@ -457,8 +457,7 @@ static class Program
             {
                 fs.Write(idAndSuffix);
                 fs.Write(stamp);
-                var magic2 = Encoding.ASCII.GetBytes("SPKSTM");
-                fs.Write(magic2);
+                fs.Write(Encoding.ASCII.GetBytes("SPKSTM"));
             }
 
             var item = Enqueue(outPath, email, ttl, "", "");
@@ -562,14 +561,14 @@ static class Program
             bool single = streams.Count == 1 && loose.Count == 1;
             var dir = OutboxDir();
             Directory.CreateDirectory(dir);
-            var s2 = dname.EndsWith(".SPookY", StringComparison.OrdinalIgnoreCase) ? dname[..^7] : dname;
-            if (!single && Regex.IsMatch(s2, @"\.[A-Za-z0-9_]{1,10}$")) s2 = Path.GetFileNameWithoutExtension(s2);
+            var stem = dname.EndsWith(".SPookY", StringComparison.OrdinalIgnoreCase) ? dname[..^7] : dname;
+            if (!single && Regex.IsMatch(stem, @"\.[A-Za-z0-9_]{1,10}$")) stem = Path.GetFileNameWithoutExtension(stem);
             string outPath;
             // UniquePath and the empty placeholder happen under one lock, so two sends at once
             // can't pick the same name. The placeholder holds the name until Write fills it.
             lock (_outboxNames)
             {
-                outPath = SpookyPackage.UniquePath(Path.Combine(dir, SpookyPackage.SafeName(s2 + " (to " + email + ")") + ".SPookY"));
+                outPath = SpookyPackage.UniquePath(Path.Combine(dir, SpookyPackage.SafeName(stem + " (to " + email + ")") + ".SPookY"));
                 File.WriteAllBytes(outPath, []);
             }
             SpookyOutbox.Sweep(dir);
@@ -592,11 +591,11 @@ static class Program
                     (_verify ? "You asked to verify with a safety code: when they accept, both screens show a code. Call them and compare it before it's sent.\n\n" : "") +
                     "» Keep this computer on and connected until then.");
             }
-            var it2 = Enqueue(outPath, email, ttl, "", "");
+            var item = Enqueue(outPath, email, ttl, "", "");
             bool verifiedBefore = Rolodex.IsVerified(email);
             return (0, "On its way to " + email + ".\n\n" +
                 "SPookY emails them a Receive link. The file goes to the computer where they click it, sealed to that " +
-                "computer, and opens with a double-click. Their Receive link works " + SendQueue.WhenText(it2) + ".\n\n" +
+                "computer, and opens with a double-click. Their Receive link works " + SendQueue.WhenText(item) + ".\n\n" +
                 (_verify
                     ? "You asked to verify with a safety code: when they click Receive, both screens show a code. Call them and compare it before it's sent.\n\n"
                     : verifiedBefore
@@ -629,7 +628,7 @@ static class Program
         var sealKey = FindNodeKey();
         if (sealKey == null) { note = "This computer isn't set up with SPookY yet."; return null; }
         string? nodeKey = pin ? checkKey : sealKey;   // what we can check the same bytes open under
-        byte[]? content = null, sealed2 = null;
+        byte[]? content = null, sealedBox = null;
         string? outPath = null;
         try
         {
@@ -658,19 +657,19 @@ static class Program
                 // Other files carry their name inside, and Main prefers that name over the box's.
                 if (music) content = raw; else { content = PutInnerName(fname, raw); CryptographicOperations.ZeroMemory(raw); }
             }
-            sealed2 = SealFor(content, sealKey, pin, pieces: music);
+            sealedBox = SealFor(content, sealKey, pin, pieces: music);
             outPath = SpookyPackage.UniquePath(Path.Combine(dir, SpookyPackage.SafeName(baseName) + ".SPookY"));
             // When a folder's parent can't be written, the folder's box goes inside the folder
             // instead. A single file has no such fallback.
-            try { File.WriteAllBytes(outPath, sealed2); }
+            try { File.WriteAllBytes(outPath, sealedBox); }
             catch (UnauthorizedAccessException) when (en.IsFolder)
             {
                 outPath = SpookyPackage.UniquePath(Path.Combine(en.Path, SpookyPackage.SafeName(baseName) + ".SPookY"));
-                File.WriteAllBytes(outPath, sealed2);
+                File.WriteAllBytes(outPath, sealedBox);
             }
             // Read back from disk and compared byte for byte.
             var onDisk = File.ReadAllBytes(outPath);
-            if (!CryptographicOperations.FixedTimeEquals(onDisk, sealed2)) throw new Exception("the locked copy didn't save correctly");
+            if (!CryptographicOperations.FixedTimeEquals(onDisk, sealedBox)) throw new Exception("the locked copy didn't save correctly");
             // Before anything original is thrown away, the bytes on disk must match what was
             // sealed. Where a key is at hand, they must also open again to the same content. Songs
             // and videos skip the decrypt check. With a PIN and no checkKey, nodeKey is null and
@@ -1508,13 +1507,13 @@ static class Program
         // passed over.
         var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
         var all = new List<string>(files);
-        int dirs2 = 0; long total = 0;
+        int subfolders = 0; long total = 0;
         foreach (var dir in folders)
         {
             try
             {
                 foreach (var f in Directory.EnumerateFiles(dir, "*", opts)) all.Add(f);
-                foreach (var _ in Directory.EnumerateDirectories(dir, "*", opts)) dirs2++;
+                foreach (var _ in Directory.EnumerateDirectories(dir, "*", opts)) subfolders++;
             }
             catch { }
         }
@@ -1543,7 +1542,7 @@ static class Program
                 Dock = DockStyle.Top, Height = 40, TextAlign = ContentAlignment.MiddleCenter };
             var msg = new Label { Left = 14, Top = 52, Width = 512, Height = 10,
                 Text = "This shreds EVERYTHING in " + what + ": " + all.Count + (all.Count == 1 ? " file" : " files") +
-                    (dirs2 > 0 ? " in " + dirs2 + (dirs2 == 1 ? " subfolder" : " subfolders") : "") +
+                    (subfolders > 0 ? " in " + subfolders + (subfolders == 1 ? " subfolder" : " subfolders") : "") +
                     " (" + size + "), and then the folder" + (folders.Count == 1 ? "" : "s") + " too.\n\n" +
                     "Every file is overwritten and removed. Nothing goes to the Recycle Bin, and nothing can be brought back.\n\n" +
                     "Good to know: SSD drives (most newer computers have one) sometimes keep an old copy of a file in hidden spare space that Windows can't write over. Locking a file with SPookY before it's ever saved plain is the safest habit." +
@@ -2066,10 +2065,10 @@ static class Program
                 foreach (var (name, body) in SpookyPackage.Unframe(framed))
                 {
                     // The stamp is what keeps this blob from being moved to another computer to open there
-                    var out2 = SpookyStamp.AddSelfTag(SpookyOpener.SealToSelf(body, nodeKey), nodeKey);
+                    var sealedBox = SpookyStamp.AddSelfTag(SpookyOpener.SealToSelf(body, nodeKey), nodeKey);
                     Array.Clear(body);
                     var target = SpookyPackage.UniquePath(Path.Combine(dir, name + ".SPookY"));
-                    File.WriteAllBytes(target, out2);
+                    File.WriteAllBytes(target, sealedBox);
                     paths.Add(target);
                 }
             Array.Clear(framed);
@@ -2127,11 +2126,11 @@ static class Program
 
         // The text, call and start forms are matched before the catch-all below, which hands any
         // other garrolia: link to ReceiveLink.
-        var mm = Regex.Match(args[0].Trim().TrimEnd('/'), @"^garrolia:(?://)?text/([0-9a-fA-F]{32})$", RegexOptions.IgnoreCase);
-        if (mm.Success) return TextWindow.Run("callee", mm.Groups[1].Value.ToLowerInvariant(), "", false);
+        var textLink = Regex.Match(args[0].Trim().TrimEnd('/'), @"^garrolia:(?://)?text/([0-9a-fA-F]{32})$", RegexOptions.IgnoreCase);
+        if (textLink.Success) return TextWindow.Run("callee", textLink.Groups[1].Value.ToLowerInvariant(), "", false);
 
-        var m3 = Regex.Match(args[0].Trim().TrimEnd('/'), @"^garrolia:(?://)?call/([0-9a-fA-F]{32})$", RegexOptions.IgnoreCase);
-        if (m3.Success) return CallWindow.Run("callee", m3.Groups[1].Value.ToLowerInvariant(), "", false);
+        var callLink = Regex.Match(args[0].Trim().TrimEnd('/'), @"^garrolia:(?://)?call/([0-9a-fA-F]{32})$", RegexOptions.IgnoreCase);
+        if (callLink.Success) return CallWindow.Run("callee", callLink.Groups[1].Value.ToLowerInvariant(), "", false);
 
         if (Regex.IsMatch(args[0].Trim(), @"^garrolia:(//)?start/?$", RegexOptions.IgnoreCase)) return 0;
 
@@ -2328,10 +2327,10 @@ static class Program
                     var edited = File.ReadAllBytes(file);
                     // The name header goes back on, so the next open finds the same name.
                     if (inner != null) { var w = PutInnerName(inner, edited); Array.Clear(edited); edited = w; }
-                    var sealed3 = SealFor(edited, node, _pinOpened);
+                    var sealedBox = SealFor(edited, node, _pinOpened);
                     Array.Clear(edited);
                     // Written to ".new" and then moved over the box, so the box is never half written.
-                    File.WriteAllBytes(path + ".new", sealed3);
+                    File.WriteAllBytes(path + ".new", sealedBox);
                     File.Move(path + ".new", path, true);
                 }
                 catch (Exception ex) { keep = true; Box("Could not re-seal your changes (is the app still open?):\n\n" + ex.Message + "\n\nThey stay on " + driveLetter + " until SPookY saves them back when it next starts."); }
@@ -2501,11 +2500,11 @@ static class Program
             try
             {
                 var framed = WsMark(SpookyPackage.Frame(toSeal));
-                var sealed2 = SealFor(framed, nodeKey, _pinOpened);
+                var sealedBox = SealFor(framed, nodeKey, _pinOpened);
                 Array.Clear(framed);
                 // Written to ".new" and then moved, so the box is either the old one or the full
                 // new one.
-                File.WriteAllBytes(boxPath + ".new", sealed2);
+                File.WriteAllBytes(boxPath + ".new", sealedBox);
                 File.Move(boxPath + ".new", boxPath, overwrite: true);
             }
             catch (Exception ex) { keep = true; Box("Could not save your changes back into the SPookY file (is a program still using them?):\n\n" + ex.Message + "\n\nThey stay on " + driveLetter + " until SPookY saves them back when it next starts."); }
