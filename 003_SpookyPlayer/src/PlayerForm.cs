@@ -24,7 +24,7 @@ namespace SpookyPlayer
         private static readonly Color DIM = Color.FromArgb(236, 231, 246);
         public static List<string> ExtraFiles = new List<string>();
 
-        private static byte[] DemoBinding()
+        private static byte[] DeviceBinding()
         {
             // A .SPookY is bound to this install.
             return DeviceKey.Binding();
@@ -861,7 +861,7 @@ namespace SpookyPlayer
             try
             {
                 byte[] container = File.ReadAllBytes(_curPath);
-                byte[] binding = DemoBinding();
+                byte[] binding = DeviceBinding();
                 if (SealedBox.IsBox(container))
                 {
                     try { container = SealedBox.ToStreamable(SpookyStamp.CheckAndStrip(container, DeviceKey.ReadNodeKey()), out binding); }

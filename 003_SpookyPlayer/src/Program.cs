@@ -28,7 +28,7 @@ namespace SpookyPlayer
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         private static extern bool AllocConsole();
 
-        private static byte[] DemoBinding() => DeviceKey.Binding();   // real per-machine node key
+        private static byte[] DeviceBinding() => DeviceKey.Binding();   // real per-machine node key
 
         /// <summary>Attach to the parent's console (when launched from cmd) or create one.</summary>
         private static void UseConsole() { if (!AttachConsole(-1)) AllocConsole(); }
@@ -56,7 +56,7 @@ namespace SpookyPlayer
                 }
                 // A file that is neither media nor a sealed box is tried as a segmented file. Any
                 // failure there means it can't open here.
-                byte[] pcm = SpookySeg.OpenSegment(blob, 0, DemoBinding());
+                byte[] pcm = SpookySeg.OpenSegment(blob, 0, DeviceBinding());
                 Array.Clear(pcm, 0, pcm.Length);
                 return true;
             }
@@ -241,7 +241,7 @@ namespace SpookyPlayer
                 // too.
                 if (raw.Length >= 6 && ((raw[0] == 'S' && raw[1] == 'P' && raw[2] == 'O' && raw[3] == 'O' && raw[4] == 'K' && raw[5] == 'Y') || (raw[0] == 'S' && raw[1] == 'P' && raw[2] == 'K' && raw[3] == 'S' && raw[4] == 'E' && raw[5] == 'G'))) { Console.WriteLine("That's ALREADY a SPookY file. 'spookify' needs a RAW media file (an .mp3), not an encrypted one."); Array.Clear(raw, 0, raw.Length); return; }
                 // 49152 bytes is 48 KiB, the same segment size StreamTest uses.
-                byte[] blob = SpookySeg.SealSegmented(raw, 49152, DemoBinding());
+                byte[] blob = SpookySeg.SealSegmented(raw, 49152, DeviceBinding());
                 Array.Clear(raw, 0, raw.Length);
                 // The output goes next to the source with only the extension changed.
                 // WriteAllBytes replaces any existing file of that name.
@@ -262,7 +262,7 @@ namespace SpookyPlayer
         {
             Console.WriteLine();
             Console.WriteLine("  SPookY Streaming Engine -- console test");
-            byte[] binding = DemoBinding();
+            byte[] binding = DeviceBinding();
             int segSize = 49152;
             byte[] raw = File.ReadAllBytes(songPath);
             byte[] blob = SpookySeg.SealSegmented(raw, segSize, binding);

@@ -23,7 +23,7 @@ public sealed class VideoWindow : Form
     readonly Panel _bottom = new() { Dock = DockStyle.Bottom, Height = 56 };
     readonly SpookyBar _pos = new() { Minimum = 0, Maximum = 1000 };
     readonly SpookyBar _vol = new() { Minimum = 0, Maximum = 100 };
-    readonly Button _pp = new(), _full = new();
+    readonly Button _playPause = new(), _full = new();
     readonly Label _time = new(), _volLbl = new();
     readonly System.Windows.Forms.Timer _tick = new() { Interval = 200 };
     Media? _media; StreamMediaInput? _input; SpookySegmentStream? _seg;
@@ -50,7 +50,7 @@ public sealed class VideoWindow : Form
 
         // --- bottom control panel ---
         _bottom.BackColor = BG;
-        MakeButton(_pp, "Pause", 86); _pp.Left = 10; _pp.Click += (_, __) => TogglePause();
+        MakeButton(_playPause, "Pause", 86); _playPause.Left = 10; _playPause.Click += (_, __) => TogglePause();
         _time.Left = 104; _time.Top = 18; _time.Width = 120; _time.Height = 22; _time.ForeColor = GOLD; _time.Text = "0:00 / 0:00";
         _pos.Left = 228; _pos.Top = 15; _pos.Height = 26;
         _pos.MouseDown += (s, e) => { _seeking = true; _pos.Value = FromMouse(_pos, e.X); };
@@ -62,7 +62,7 @@ public sealed class VideoWindow : Form
         _vol.MouseMove += (s, e) => { if (_volDrag) SetVolume(FromMouse(_vol, e.X)); };
         _vol.MouseUp += (s, e) => { SetVolume(FromMouse(_vol, e.X)); _volDrag = false; };
         MakeButton(_full, "Full screen", 104); _full.Click += (_, __) => ToggleFull();
-        _bottom.Controls.AddRange(new Control[] { _pp, _time, _pos, _volLbl, _vol, _full });
+        _bottom.Controls.AddRange(new Control[] { _playPause, _time, _pos, _volLbl, _vol, _full });
         _bottom.Resize += (_, __) => Layout2();
         Controls.Add(_view); Controls.Add(_bottom);
 
@@ -88,7 +88,7 @@ public sealed class VideoWindow : Form
 
         // EndReached is raised off the UI thread, so control updates are marshalled with
         // BeginInvoke; the catch covers a window that is already closing.
-        _mp.EndReached += (_, __) => { _ended = true; try { BeginInvoke(new Action(() => { _pp.Text = "Play"; _pos.Value = 1000; ShowControls(); })); } catch { } };
+        _mp.EndReached += (_, __) => { _ended = true; try { BeginInvoke(new Action(() => { _playPause.Text = "Play"; _pos.Value = 1000; ShowControls(); })); } catch { } };
         _tick.Tick += (_, __) => OnTick();
 
         Shown += (_, __) =>
@@ -145,12 +145,12 @@ public sealed class VideoWindow : Form
     /// A seek after the end first restarts the media; without a known length the fraction is
     /// applied as a position instead.
     /// </summary>
-    void SeekTo(float f) { try { if (_ended) { _ended = false; _mp.Stop(); _mp.Play(_media!); _pp.Text = "Pause"; } if (_mp.Length > 0) _mp.Time = (long)(f * _mp.Length); else _mp.Position = f; } catch { } }
+    void SeekTo(float f) { try { if (_ended) { _ended = false; _mp.Stop(); _mp.Play(_media!); _playPause.Text = "Pause"; } if (_mp.Length > 0) _mp.Time = (long)(f * _mp.Length); else _mp.Position = f; } catch { } }
     /// <summary>
     /// After the end is reached, unpausing does not resume, so the same media is stopped and played
     /// again from the start.
     /// </summary>
-    void TogglePause() { try { if (_ended) { _ended = false; _mp.Stop(); _mp.Play(_media!); _pp.Text = "Pause"; return; } if (_mp.IsPlaying) { _mp.SetPause(true); _pp.Text = "Play"; } else { _mp.SetPause(false); _pp.Text = "Pause"; } } catch { } }
+    void TogglePause() { try { if (_ended) { _ended = false; _mp.Stop(); _mp.Play(_media!); _playPause.Text = "Pause"; return; } if (_mp.IsPlaying) { _mp.SetPause(true); _playPause.Text = "Play"; } else { _mp.SetPause(false); _playPause.Text = "Pause"; } } catch { } }
     /// <summary>
     /// Clamped to 500 ms before the end, so with length 60000 and time 55000, +10000 lands at 59500
     /// rather than past the end.
