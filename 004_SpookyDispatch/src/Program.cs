@@ -296,8 +296,8 @@ partial class Program
             // The trimmed text is what gets signed. The "\r\n" is added back only when a
             // description is handed to the library, so both sides sign and check the same bytes.
             string offerCore = LocalDesc(pc).TrimEnd();
-            string book;
-            try { book = Mailbox.PostOffer(Signed.Pack(offerCore, Signed.OfferData(offerCore))); }
+            string linkId;
+            try { linkId = Mailbox.PostOffer(Signed.Pack(offerCore, Signed.OfferData(offerCore))); }
             catch (Exception e) { Console.WriteLine($"SPookY's website can't be reached right now ({e.Message}). Nothing was sent; trying again shortly."); Environment.ExitCode = 1; cleanup(); return; }
             Console.WriteLine("Offer posted to the SPookY mailbox.");
             // A ticket links this offer to the server, so it hears how the
@@ -305,7 +305,7 @@ partial class Program
             // server also emails an invitation.
             if (ticket != "")
             {
-                Mailbox.PostTicket(ticket, book, verifyToo);
+                Mailbox.PostTicket(ticket, linkId, verifyToo);
                 // An invitation email goes out only when no devices are being rung.
                 if (invite && toEmail != "" && ringDevices.Count == 0)
                     Console.WriteLine(Mailbox.Invite(ticket, toEmail)
@@ -313,25 +313,25 @@ partial class Program
                         : "Couldn't email the invitation this time; it will be tried again with the next offer.");
             }
             Console.WriteLine();
-            Console.WriteLine("  LINK ID:  " + book);
+            Console.WriteLine("  LINK ID:  " + linkId);
             Console.WriteLine();
             Console.WriteLine("On the other computer, run:");
-            Console.WriteLine("  ElsaLor receive " + book);
+            Console.WriteLine("  ElsaLor receive " + linkId);
             // Ring the listed devices, so a card comes up there to accept
             // the files.
             if (ringDevices.Count > 0)
             {
-                if (Mailbox.Ring(book, ringDevices))
+                if (Mailbox.Ring(linkId, ringDevices))
                     Console.WriteLine("Ringing " + string.Join(", ", ringDevices) + ": a card comes up there to accept the files. No email.");
                 else
                     Console.WriteLine("Couldn't ring their device this time; it will be tried again with the next offer.");
             }
             Console.WriteLine("Waiting for the receiver (up to 10 minutes)...");
             // The last argument tells the mailbox whether devices were rung.
-            string answer = Mailbox.WaitForAnswer(book, TimeSpan.FromMinutes(10), ringDevices.Count > 0);
+            string answer = Mailbox.WaitForAnswer(linkId, TimeSpan.FromMinutes(10), ringDevices.Count > 0);
             // The decline marker is checked before null and before the signature check; otherwise
             // a "No thanks" would be reported as a failed signature.
-            if (answer == "\0declined") { Console.WriteLine("They clicked No thanks. Nothing was sent."); Environment.ExitCode = 4; cleanup(); return; }
+            if (answer == Mailbox.Declined) { Console.WriteLine("They clicked No thanks. Nothing was sent."); Environment.ExitCode = 4; cleanup(); return; }
             if (answer == null) { Console.WriteLine("No answer arrived."); Environment.ExitCode = 2; cleanup(); return; }
             // The answer is checked against data built from this offer as well as the answer, so
             // an answer that was not made for this offer fails.
@@ -346,9 +346,9 @@ partial class Program
         {
             rtcSetDataChannelCallback(pc, Cb.IncomingChannel);
             // Lower-cased to match the form the sender printed.
-            string book = args[1].Trim().ToLower();
+            string linkId = args[1].Trim().ToLower();
             string offer;
-            try { offer = Mailbox.GetOffer(book); }
+            try { offer = Mailbox.GetOffer(linkId); }
             catch (Exception e) { Console.WriteLine($"SPookY's website can't be reached right now ({e.Message}). Nothing was received; try again in a moment."); Environment.ExitCode = 1; cleanup(); return; }
             if (offer == null) { Console.WriteLine("That link ID wasn't found. It may have expired (10 minutes) or been mistyped."); cleanup(); return; }
             if (!Signed.Unpack(offer, core => Signed.OfferData(core), out var offerDesc, out var theirKey, out string whyO))
@@ -361,7 +361,7 @@ partial class Program
             string answerCore = LocalDesc(pc).TrimEnd();
             // Signed over the offer text exactly as the sender signed it, so the sender's
             // AnswerData check rebuilds the same data.
-            try { Mailbox.PostAnswer(book, Signed.Pack(answerCore, Signed.AnswerData(offerDesc, answerCore))); }
+            try { Mailbox.PostAnswer(linkId, Signed.Pack(answerCore, Signed.AnswerData(offerDesc, answerCore))); }
             catch (Exception e) { Console.WriteLine($"SPookY's website can't be reached right now ({e.Message}). Nothing was received; try again in a moment."); Environment.ExitCode = 1; cleanup(); return; }
             Console.WriteLine("Answer posted to the mailbox. Waiting for the connection...");
         }
